@@ -1,0 +1,7 @@
+namespace MilPattern
+{
+    public static class Result
+    {
+        public const int Succeeded = 0;
+    }
+}

@@ -1,6 +1,6 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using MilCommon;
 using MilPattern.Example;
 using MilPattern.Host;
 using VisionCommon;
@@ -13,6 +13,30 @@ namespace MilPattern.Tests
         private const string BrightnessEntry = "[{'Agent':'{0}','PatternId':1,'Info':{'PatternType':'Brightness','IsActivated':true}," +
             "'FindRoi':{'CenterX':20,'CenterY':20,'Width':10,'Height':10},'RunParam':{'BrightnessParamExt':{'AvgLow':100,'AvgHigh':200}}}]";
 
+        private static List<TeachEntry> Brightness(string agent) => TestHost.Entries(BrightnessEntry.Replace("{0}", agent));
+
+        [Fact]
+        public void BrightnessSettingsSurviveARestart()
+        {
+            using (new TestHost())
+            {
+                var patternInfo = Program.GetPatternInfo(Brightness("Fov")[0]);
+                var first = new Brightness(patternInfo);
+                first.SetFindROI(new ROI(new ImagePoint(30, 25), 12, 8, Angle.CreateWithDegree(0)));
+                var runParam = (BrightnessRunParam)first.GetRunParam();
+                runParam.BrightnessParamExt.AvgLow = 90;
+                runParam.BrightnessParamExt.AvgHigh = 180;
+                first.SetRunParam(runParam);
+                Assert.Equal(0, first.Save());
+
+                var second = new Brightness(patternInfo);
+                var roi = second.GetFindROI();
+                var limits = ((BrightnessRunParam)second.GetRunParam()).BrightnessParamExt;
+                Assert.Equal(new[] { 30.0, 25, 12, 8 }, new[] { roi.CenterX, roi.CenterY, roi.Width, roi.Height });
+                Assert.Equal(new[] { 90.0, 180 }, new[] { limits.AvgLow, limits.AvgHigh });
+            }
+        }
+
         [Theory]
         [InlineData("Fov")]
         [InlineData("Cam")]
@@ -20,7 +44,7 @@ namespace MilPattern.Tests
         {
             using (var host = new TestHost())
             {
-                var entries = TestHost.Entries(BrightnessEntry.Replace("{0}", agent));
+                var entries = Brightness(agent);
                 var inside = host.Image(60, 40, (x, y) => 150);
                 var outside = host.Image(60, 40, (x, y) => x < 30 ? 50 : 150);
                 Program.Teach(entries, inside);
@@ -30,11 +54,107 @@ namespace MilPattern.Tests
                     var lines = Program.Run(entries, inside, display);
                     Assert.Contains("Found Brightness", lines[0]);
                     Assert.Contains("Avg=150", lines[1]);
-                    Assert.True(display.OverlayCount >= 2);
+                    Assert.Equal(2, display.OverlayCount);
                 }
                 using (var display = new CameraDisplay(outside))
                 {
                     Assert.Contains("NotFound Brightness", Program.Run(entries, outside, display)[0]);
+                }
+            }
+        }
+
+        [Fact]
+        public void RegisterMakesAnAgentPerSubsystemAndCameraAndARecipeUpdateDropsALeavingCamera()
+        {
+            using (new TestHost())
+            {
+                Assert.NotNull(FovPatternAgentManager.GetAgent(Program.SubSys));
+                Assert.NotNull(CamPatternAgentManager.GetAgent(eCamId.Cam1));
+
+                VisionRecipeManager.SubSysRecipes[0].FovRecipes[0].CamRecipe.CamId = eCamId.Cam2;
+                VisionEventId.RecipeUpdate.OnNext(null);
+
+                Assert.True(CamPatternAgentManager.IsNewCamId(eCamId.Cam1));
+                Assert.NotNull(CamPatternAgentManager.GetAgent(eCamId.Cam2));
+                Assert.NotNull(FovPatternAgentManager.GetAgent(Program.SubSys));
+            }
+        }
+
+        [Theory]
+        [InlineData("Fov")]
+        [InlineData("Cam")]
+        public void LoadPatternsIsRefusedWithoutAMilLicenceAndKeepsThePatterns(string agent)
+        {
+            using (var host = new TestHost())
+            {
+                var entries = Brightness(agent);
+                Program.Teach(entries, host.Image(60, 40, (x, y) => 150));
+                var log = new StringWriter();
+                var stderr = Console.Error;
+                Console.SetError(log);
+                try
+                {
+                    Assert.Equal(-1000000, Program.GetAgent(entries[0]).LoadPatterns());
+                }
+                finally
+                {
+                    Console.SetError(stderr);
+                }
+                Assert.Contains("No MIL license", log.ToString());
+                Assert.Single(Program.GetAgent(entries[0]).GetPatterns());
+            }
+        }
+
+        [Theory]
+        [InlineData("Fov")]
+        [InlineData("Cam")]
+        public void CopyPatternBringsTheCopyIntoTheAgent(string agent)
+        {
+            using (var host = new TestHost())
+            {
+                var entries = Brightness(agent);
+                Program.Teach(entries, host.Image(60, 40, (x, y) => 150));
+                var agentBase = Program.GetAgent(entries[0]);
+                var source = Program.GetPatternInfo(entries[0]).GetPatternIndex();
+                var copy = source.Clone() as PatternIndex;
+                copy.PatternId = 7;
+
+                Assert.Equal(0, agentBase.CopyPattern(source, copy));
+
+                Assert.Equal(copy, agentBase.GetPatternInfo(copy).GetPatternIndex());
+                Assert.Equal(20, agentBase.GetFindROI(agentBase.GetPatternInfo(copy)).CenterX);
+                Assert.Equal(2, agentBase.GetPatterns().Count);
+                Assert.True(File.Exists(Path.Combine(PatternConstants.GetSubPatternDirPath(agentBase.GetPatternInfo(copy)), "PatternInfo.json")));
+            }
+        }
+
+        [Theory]
+        [InlineData(25, 0, 0, 45)]
+        [InlineData(0, 180, 30, 40)]
+        public void CycleFindMovesTheFindRoiByTheFixture(double offsetX, double rotation, double originX, double expectedCenterX)
+        {
+            using (var host = new TestHost())
+            {
+                var entries = Brightness("Fov");
+                // Bright only where the moved ROI lands: x 35..55, y 15..25.
+                var image = host.Image(60, 40, (x, y) => x >= 35 && x < 55 && y >= 15 && y < 25 ? 150 : 30);
+                Program.Teach(entries, image);
+                var agent = Program.GetAgent(entries[0]);
+                var patternInfo = agent.GetPatternInfo(Program.GetPatternInfo(entries[0]).GetPatternIndex());
+                var fixture = new FixtureResult
+                {
+                    Origin = new ImagePoint(originX, 20),
+                    Offset = new ImagePoint(offsetX, 0),
+                    Rotation = Angle.CreateWithDegree(rotation)
+                };
+
+                using (var display = new CameraDisplay(image))
+                {
+                    Assert.Equal(eFoundStatus.NotFound, agent.FindPattern(patternInfo, image, display, null).Status);
+                    var result = agent.FindPattern(patternInfo, image, display, fixture);
+                    Assert.Equal(eFoundStatus.Found, result.Status);
+                    Assert.Equal(expectedCenterX, result.FindRoi.CenterX, 6);
+                    Assert.Equal(20, result.FindRoi.CenterY, 6);
                 }
             }
         }

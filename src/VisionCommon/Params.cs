@@ -112,7 +112,8 @@ namespace VisionCommon
 
         public bool FilteringEnabled()
         {
-            return FilParam?.Types != null && !FilParam.IsAllZero();
+            return FilParam?.Types != null && !FilParam.IsAllZero()
+                && FilParam.Types.Where((type, i) => type != eFilteringType.None && FilParam.RepeatCounts[i] > 0).Any();
         }
 
         public bool BinaryEnabled()

@@ -179,9 +179,7 @@ namespace MilPattern
 				{
 					var lineIntersectionResult = result as LineIntersectionResult;
 
-					// The colour is always looked up with PatternNotFound, whatever the actual
-					// status is.
-					MIL_INT color = GraphicColors.GetFindResultColor(eFoundStatus.PatternNotFound, isFixturePattern);
+					MIL_INT color = GraphicColors.GetFindResultColor(patternResult.Status, isFixturePattern);
 					// A cross size of 50 makes the intersection stand out against the two drawn
 					// lines.
 					var cross = new Cross(lineIntersectionResult.ImagePosition.Clone() as ImagePoint, 50);

@@ -200,6 +200,7 @@ namespace VisionCommon
     {
         private const int DefaultSize = 20;
 
+        [JsonConstructor]
         public Cross(ImagePoint origin) : this(origin, new Angle(), DefaultSize) { }
 
         public Cross(ImagePoint origin, int size) : this(origin, new Angle(), size) { }
@@ -287,8 +288,9 @@ namespace VisionCommon
         }
 
         /// <summary>
-        /// Rotates point about center by angle (counter-clockwise on the image for a positive
-        /// angle); the result keeps the runtime type of point.
+        /// Rotates point about center by angle with the plain formula, so with y pointing down a
+        /// positive angle turns clockwise on the image, against MIL's angles; the result keeps the
+        /// runtime type of point.
         /// </summary>
         public static DoublePoint Rotate(DoublePoint point, Angle angle, DoublePoint center)
         {
@@ -297,7 +299,7 @@ namespace VisionCommon
             double sin = Math.Sin(radian);
             double dx = point.X - center.X;
             double dy = point.Y - center.Y;
-            return point.With(center.X + dx * cos + dy * sin, center.Y - dx * sin + dy * cos);
+            return point.With(center.X + dx * cos - dy * sin, center.Y + dx * sin + dy * cos);
         }
     }
 

@@ -150,8 +150,8 @@ namespace VisionCommon
         }
 
         /// <summary>
-        /// The pattern's find ROI moved by the fixture's offset and turned by its rotation about the
-        /// fixture's origin; without a fixture, the find ROI itself.
+        /// The pattern's find ROI moved by the fixture's offset and turned by its rotation (a MIL
+        /// angle) about the fixture's origin; without a fixture, the find ROI itself.
         /// </summary>
         public ROI GetFixtureROI(PatternInfo patternInfo, FixtureResult fixtureResult)
         {
@@ -164,7 +164,7 @@ namespace VisionCommon
             var rotation = fixtureResult.Rotation ?? new Angle();
             var origin = fixtureResult.Origin ?? new ImagePoint(0, 0);
             var offset = fixtureResult.Offset ?? new ImagePoint(0, 0);
-            var center = MathUtil.Rotate(new ImagePoint(findRoi.CenterX, findRoi.CenterY), rotation, origin);
+            var center = MathUtil.Rotate(new ImagePoint(findRoi.CenterX, findRoi.CenterY), -rotation, origin);
             findRoi.CenterX = center.X + offset.X;
             findRoi.CenterY = center.Y + offset.Y;
             findRoi.Angle = Angle.CreateWithDegree((findRoi.Angle?.Degree ?? 0) + rotation.Degree);

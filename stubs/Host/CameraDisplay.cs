@@ -110,11 +110,13 @@ namespace MilPattern.Host
         }
 
         /// <summary>
-        /// Draws the model edges of a model finder result where they were found.
+        /// Draws the model edges of a model finder result where they were found; a find in a ROI
+        /// gives positions in its crop, which starts at the ROI's top-left corner.
         /// </summary>
         public void AddPatternEdge(MIL_ID resultContextId, ROI roi)
         {
             var size = MilEnvironment.GetImageSize(_image);
+            var crop = ROI.IsNullOrEmpty(roi) ? new ROI() : ROI.FitRoiToImage(roi, size);
             MIL_ID edges = MilEnvironment.GetCompatibleImageBuffer(size, MilEnvironment.GetSystemOfBuffer(_image));
             MilEnvironment.ClearImage(edges);
             MIL.MmodDraw(MIL.M_DEFAULT, resultContextId, edges, MIL.M_DRAW_EDGES, MIL.M_DEFAULT, MIL.M_DEFAULT);
@@ -128,7 +130,7 @@ namespace MilPattern.Host
                 {
                     if (pixels[i] != 0)
                     {
-                        g.FillRectangle(brush, i % size.Width, i / size.Width, 1, 1);
+                        g.FillRectangle(brush, (float)crop.Left + i % size.Width, (float)crop.Top + i / size.Width, 1, 1);
                     }
                 }
             });

@@ -361,6 +361,7 @@ namespace Matrox.MatroxImagingLibrary
             if (operation == M_DELETE)
             {
                 buf.Region = null;
+                buf.RegionFrame = null;
                 return;
             }
             if (operation != RegionFromGraphicList)
@@ -368,11 +369,14 @@ namespace Matrox.MatroxImagingLibrary
                 throw new ArgumentException($"MbufSetRegion: unknown operation {(long)operation}");
             }
             var region = new bool[buf.SizeX * buf.SizeY];
-            foreach (MilRect r in MilObjects.Get<MilGraphicsList>(srcRegionId).Items)
+            var items = MilObjects.Get<MilGraphicsList>(srcRegionId).Items;
+            foreach (MilRect r in items)
             {
                 MilGraphics.FillRotatedRect(buf.SizeX, buf.SizeY, r.CenterX, r.CenterY, r.Width, r.Height, r.Angle, true, (x, y) => region[y * buf.SizeX + x] = true);
             }
             buf.Region = region;
+            buf.RegionFrame = items.Count == 1 ? new RectangleF((float)(items[0].CenterX - items[0].Width / 2), (float)(items[0].CenterY - items[0].Height / 2),
+                (float)items[0].Width, (float)items[0].Height) : (RectangleF?)null;
         }
 
         public static MIL_ID MgraAlloc(MIL_ID systemId, ref MIL_ID graphContextId)

@@ -116,6 +116,8 @@ namespace Matrox.MatroxImagingLibrary
         internal const int ShapeCircle = 0x4001, ShapeCross = 0x4002, ShapeEllipse = 0x4003, ShapeBox = 0x4004,
             ShapeDiamond = 0x4005, ShapeOval = 0x4006, ShapeRectangle = 0x4007, ShapeArc = 0x4008;
         internal const long ForegroundBlack = 0x11000000, ForegroundWhite = 0x10C08080;
+        // Where the select box's corner lies in the model's pixels (kept with the model's settings).
+        private const long FrameOffsetX = -1, FrameOffsetY = -2;
 
         public MilModModel(Dictionary<long, double> settings, int sizeX, int sizeY, byte[] pixels)
         {
@@ -136,24 +138,26 @@ namespace Matrox.MatroxImagingLibrary
         public List<MilModLevel> Levels { get; set; }
 
         public bool IsShape => Settings[MIL.M_TYPE] != MIL.M_IMAGE;
-        public double OriginX => Settings[MIL.M_ORIGIN_POS_X_ABS];
-        public double OriginY => Settings[MIL.M_ORIGIN_POS_Y_ABS];
+        // The origin in the model's pixels: the _ABS origin is kept from the select box's corner,
+        // which for a turned region is its unturned box's, not the model's.
+        public double OriginX => Settings[MIL.M_ORIGIN_POS_X_ABS] + Setting(FrameOffsetX, 0);
+        public double OriginY => Settings[MIL.M_ORIGIN_POS_Y_ABS] + Setting(FrameOffsetY, 0);
         public bool Care(int i) => Region[i] && (DontCare == null || !DontCare[i]);
 
         public double Get(long type)
         {
             if (type == MIL.M_MODEL_SIZE_X || type == MIL.M_SELECT_BOX_SIZE_X)
             {
-                return SizeX;
+                return type == MIL.M_SELECT_BOX_SIZE_X ? Setting(type, SizeX) : SizeX;
             }
             if (type == MIL.M_MODEL_SIZE_Y || type == MIL.M_SELECT_BOX_SIZE_Y)
             {
-                return SizeY;
+                return type == MIL.M_SELECT_BOX_SIZE_Y ? Setting(type, SizeY) : SizeY;
             }
             // The origin in the defining image; the _ABS variant is the origin in the model.
             if (type == MIL.M_ORIGIN_POS_X || type == MIL.M_ORIGIN_POS_Y)
             {
-                return type == MIL.M_ORIGIN_POS_X ? Settings[MIL.M_SELECT_BOX_X] + OriginX : Settings[MIL.M_SELECT_BOX_Y] + OriginY;
+                return type == MIL.M_ORIGIN_POS_X ? Settings[MIL.M_SELECT_BOX_X] + Settings[MIL.M_ORIGIN_POS_X_ABS] : Settings[MIL.M_SELECT_BOX_Y] + Settings[MIL.M_ORIGIN_POS_Y_ABS];
             }
             if (!Settings.TryGetValue(type, out double value))
             {
@@ -161,6 +165,8 @@ namespace Matrox.MatroxImagingLibrary
             }
             return value;
         }
+
+        private double Setting(long type, double otherwise) => Settings.TryGetValue(type, out double value) ? value : otherwise;
 
         public void Set(long type, double value)
         {
@@ -207,7 +213,13 @@ namespace Matrox.MatroxImagingLibrary
                     region[y * box.Width + x] = image.InRegion(box.X + x, box.Y + y);
                 }
             }
-            var settings = NewSettings(MIL.M_IMAGE, box.X, box.Y, (box.Width - 1) / 2.0, (box.Height - 1) / 2.0);
+            // A region made of one rectangle selects that rectangle; the model holds its bounding box.
+            var frame = offX == MIL.M_DEFAULT && image.RegionFrame.HasValue ? image.RegionFrame.Value : box;
+            var settings = NewSettings(MIL.M_IMAGE, frame.X, frame.Y, box.X + (box.Width - 1) / 2.0 - frame.X, box.Y + (box.Height - 1) / 2.0 - frame.Y);
+            settings[MIL.M_SELECT_BOX_SIZE_X] = frame.Width;
+            settings[MIL.M_SELECT_BOX_SIZE_Y] = frame.Height;
+            settings[FrameOffsetX] = frame.X - box.X;
+            settings[FrameOffsetY] = frame.Y - box.Y;
             var model = new MilModModel(settings, box.Width, box.Height, pixels) { Region = region };
             model.FindEdges();
             return model;

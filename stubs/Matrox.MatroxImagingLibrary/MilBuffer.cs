@@ -56,6 +56,9 @@ namespace Matrox.MatroxImagingLibrary
         // Pixels the processing is limited to (row-major, SizeX * SizeY); null = the whole buffer.
         public bool[] Region { get; set; }
 
+        // The unturned box of the rectangle the region was made of, when it was made of one.
+        public RectangleF? RegionFrame { get; set; }
+
         public byte Get(int x, int y, int band = 0) => _planes[band][(y + _offY) * _stride + x + _offX];
 
         public void Set(int x, int y, byte v, int band = 0) => _planes[band][(y + _offY) * _stride + x + _offX] = v;

@@ -71,6 +71,9 @@ namespace MilPattern.Tests
                 var expected = MathUtil.Rotate(new ImagePoint(origin.X + 25, origin.Y + 12), Angle.CreateWithDegree(-turn), new ImagePoint(85, 67));
 
                 Assert.Equal(eFoundStatus.Found, result.Status);
+                // The origin is the ROI's centre, turned or not, and the position is where it went.
+                Assert.Equal(new[] { 60.0, 55 }, new[] { origin.X, origin.Y });
+                Assert.Equal(expected.X, result.Results.First().ImagePosition.X, 0.5);
                 Assert.Equal(expected.X - origin.X, fixture.Offset.X, 0.5);
                 Assert.Equal(expected.Y - origin.Y, fixture.Offset.Y, 0.5);
                 Assert.Equal(turn, fixture.Rotation.Degree, 0.5);
@@ -197,8 +200,9 @@ namespace MilPattern.Tests
                 var finder = TrainT(host);
                 var roi = ((ImageModelFinderTrainParam)finder.GetTrainParam()).TrainRoi;
                 MIL_ID mask = finder.GetMaskImage();
-                int width = (int)roi.Width;
-                var pixels = new byte[width * (int)roi.Height];
+                var size = MilEnvironment.GetImageSize(mask);
+                int width = size.Width;
+                var pixels = new byte[width * size.Height];
                 MIL.MbufGet(mask, pixels);
                 // The T's top edge (60, 37) is compared, its bar's middle (48, 43) is not.
                 Assert.Equal(0, pixels[(37 - (int)roi.Top) * width + 60 - (int)roi.Left]);

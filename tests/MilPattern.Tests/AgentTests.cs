@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using MilPattern.Example;
 using MilPattern.Host;
 using VisionCommon;
@@ -125,6 +126,30 @@ namespace MilPattern.Tests
                 Assert.Equal(20, agentBase.GetFindROI(agentBase.GetPatternInfo(copy)).CenterX);
                 Assert.Equal(2, agentBase.GetPatterns().Count);
                 Assert.True(File.Exists(Path.Combine(PatternConstants.GetSubPatternDirPath(agentBase.GetPatternInfo(copy)), "PatternInfo.json")));
+            }
+        }
+
+        [Fact]
+        public void MainPatternsAreThoseOfTheAgentsFovOrCameraAndRemoveDropsFolderAndEntry()
+        {
+            using (var host = new TestHost())
+            {
+                var entries = Brightness("Fov").Concat(Brightness("Cam")).Concat(Brightness("Fov")).ToList();
+                entries[2].PatternId = 2;
+                Program.Teach(entries, host.Image(60, 40, (x, y) => 150));
+                var fovAgent = Program.GetAgent(entries[0]);
+                var fovInfo = new FovInfo { UnitId = Program.SubSys.UnitId, SubSysId = Program.SubSys.SubSysId, FovId = Program.Fov };
+
+                Assert.Equal(new[] { 1, 2 }, fovAgent.GetMainPatterns(fovInfo).Select(info => info.GetPatternIndex().PatternId));
+                Assert.Empty(fovAgent.GetMainPatterns(Program.SubSys, eFovId.Fov2));
+                Assert.Single(Program.GetAgent(entries[1]).GetMainPatterns(fovInfo));
+
+                var index = Program.GetPatternInfo(entries[2]).GetPatternIndex();
+                string dirPath = PatternConstants.GetSubPatternDirPath(fovAgent.GetPatternInfo(index));
+                Assert.Equal(0, fovAgent.Remove(index));
+                Assert.Null(fovAgent.GetPatternInfo(index));
+                Assert.False(Directory.Exists(dirPath));
+                Assert.Equal(0, fovAgent.Remove(index));
             }
         }
 

@@ -28,14 +28,7 @@ namespace Matrox.MatroxImagingLibrary
             MilControlContext context = MilControlContext.Get(contextBlobId, BlobKind);
             MilBlobResult result = MilObjects.Get<MilBlobResult>(blobResultId);
             MilBuffer image = MilObjects.Get<MilBuffer>(identImageId);
-            var foreground = new bool[image.SizeX * image.SizeY];
-            for (int y = 0; y < image.SizeY; y++)
-            {
-                for (int x = 0; x < image.SizeX; x++)
-                {
-                    foreground[y * image.SizeX + x] = image.Luminance(x, y) != 0;
-                }
-            }
+            bool[] foreground = Array.ConvertAll(image.GreyPixels(), v => v != 0);
             result.HasCenterOfGravity = context.Get(M_CENTER_OF_GRAVITY) == M_ENABLE;
             result.Blobs.Clear();
             foreach (List<int> pixels in ConnectedComponents(foreground, image.SizeX, image.SizeY))

@@ -97,14 +97,7 @@ namespace Matrox.MatroxImagingLibrary
             MilControlContext context = MilControlContext.Get(codeContextId, CodeKind);
             MilCodeResult result = MilObjects.Get<MilCodeResult>(codeResultId);
             MilBuffer image = MilObjects.Get<MilBuffer>(srcImageBufId);
-            var grey = new byte[image.SizeX * image.SizeY];
-            for (int y = 0; y < image.SizeY; y++)
-            {
-                for (int x = 0; x < image.SizeX; x++)
-                {
-                    grey[y * image.SizeX + x] = image.Luminance(x, y);
-                }
-            }
+            byte[] grey = image.GreyPixels();
 
             long mode = (long)context.Get(M_SEGMENTATION_MODE);
             double threshold = context.Get(M_GLOBAL_THRESHOLD);

@@ -41,14 +41,7 @@ namespace Matrox.MatroxImagingLibrary
             MilEdgeResult result = MilObjects.Get<MilEdgeResult>(resultEdgeId);
             MilBuffer image = MilObjects.Get<MilBuffer>(sourceImageId);
             int w = image.SizeX, h = image.SizeY;
-            var p = new double[w * h];
-            for (int y = 0; y < h; y++)
-            {
-                for (int x = 0; x < w; x++)
-                {
-                    p[y * w + x] = image.Luminance(x, y);
-                }
-            }
+            double[] p = Array.ConvertAll(image.GreyPixels(), v => (double)v);
             double smoothness = context.Get(M_SMOOTHNESS);
             for (int pass = (int)Math.Round((smoothness == M_DEFAULT ? EdgeDefaultSmoothness : smoothness) / 25); pass > 0; pass--)
             {

@@ -28,7 +28,7 @@ namespace Matrox.MatroxImagingLibrary
             }
             MilBuffer src1 = MilObjects.Get<MilBuffer>(src1ImageBufId);
             MilBuffer src2 = MilObjects.Get<MilBuffer>(src2ImageBufId);
-            byte[] a = ImGrey(src1), b = ImGrey(src2);
+            byte[] a = src1.GreyPixels(), b = src2.GreyPixels();
             byte[] r = new byte[a.Length];
             for (int y = 0; y < Math.Min(src1.SizeY, src2.SizeY); y++)
             {
@@ -47,7 +47,7 @@ namespace Matrox.MatroxImagingLibrary
                 throw new ArgumentException($"MimBinarize: unknown condition {(long)condition}");
             }
             MilBuffer src = MilObjects.Get<MilBuffer>(srcImageBufId);
-            byte[] p = ImGrey(src);
+            byte[] p = src.GreyPixels();
             for (int i = 0; i < p.Length; i++)
             {
                 bool inRange = p[i] >= condLow && p[i] <= condHigh;
@@ -119,7 +119,7 @@ namespace Matrox.MatroxImagingLibrary
                 throw new ArgumentException($"Mim morphology: unknown mode {(long)procMode}");
             }
             MilBuffer src = MilObjects.Get<MilBuffer>(srcImageBufId);
-            byte[] p = ImGrey(src);
+            byte[] p = src.GreyPixels();
             if (procMode == M_BINARY)
             {
                 p = p.Select(v => v != 0 ? (byte)255 : (byte)0).ToArray();
@@ -134,7 +134,7 @@ namespace Matrox.MatroxImagingLibrary
         private static void ImNeighbourhood(MIL_ID srcImageBufId, MIL_ID destImageBufId, Func<byte[], byte> f)
         {
             MilBuffer src = MilObjects.Get<MilBuffer>(srcImageBufId);
-            ImPut(destImageBufId, src.SizeX, src.SizeY, ImFilter3x3(ImGrey(src), src.SizeX, src.SizeY, f));
+            ImPut(destImageBufId, src.SizeX, src.SizeY, ImFilter3x3(src.GreyPixels(), src.SizeX, src.SizeY, f));
         }
 
         private static byte[] ImFilter3x3(byte[] p, int sizeX, int sizeY, Func<byte[], byte> f)
@@ -155,19 +155,6 @@ namespace Matrox.MatroxImagingLibrary
                 }
             }
             return r;
-        }
-
-        private static byte[] ImGrey(MilBuffer buf)
-        {
-            byte[] p = new byte[buf.SizeX * buf.SizeY];
-            for (int y = 0; y < buf.SizeY; y++)
-            {
-                for (int x = 0; x < buf.SizeX; x++)
-                {
-                    p[y * buf.SizeX + x] = buf.Luminance(x, y);
-                }
-            }
-            return p;
         }
 
         private static void ImPut(MIL_ID destImageBufId, int sizeX, int sizeY, byte[] p)

@@ -59,12 +59,7 @@ namespace Matrox.MatroxImagingLibrary
 
         public static MilModImage From(MilBuffer buf)
         {
-            var v = new float[buf.SizeX * buf.SizeY];
-            for (int i = 0; i < v.Length; i++)
-            {
-                v[i] = buf.Luminance(i % buf.SizeX, i / buf.SizeX);
-            }
-            return new MilModImage(buf.SizeX, buf.SizeY, v);
+            return new MilModImage(buf.SizeX, buf.SizeY, Array.ConvertAll(buf.GreyPixels(), v => (float)v));
         }
 
         // Each pixel is the mean of a 2 x 2 block: pixel x of this level lies at 2x + 0.5 of the one below.

@@ -73,6 +73,17 @@ namespace Matrox.MatroxImagingLibrary
             return (byte)Math.Round(0.299 * Get(x, y, 0) + 0.587 * Get(x, y, 1) + 0.114 * Get(x, y, 2));
         }
 
+        // The grey values of all pixels, row after row.
+        public byte[] GreyPixels()
+        {
+            var grey = new byte[SizeX * SizeY];
+            for (int i = 0; i < grey.Length; i++)
+            {
+                grey[i] = Luminance(i % SizeX, i / SizeX);
+            }
+            return grey;
+        }
+
         public bool InRegion(int x, int y) => Region == null || Region[y * SizeX + x];
 
         public Rectangle RegionBounds()

@@ -69,12 +69,7 @@ namespace VisionCommon
         /// </summary>
         public int Remove(PatternIndex patternIndex)
         {
-            var patternInfo = GetPatternInfo(patternIndex);
-            if (patternInfo != null)
-            {
-                _patterns[patternInfo]?.Dispose();
-                _patterns.Remove(patternInfo);
-            }
+            DropPattern(patternIndex);
 
             string dirPath = Path.Combine(GetPatternInfoPath(), SubPath.Pattern, patternIndex.GetSubPatternDirectoryPath());
             if (Directory.Exists(dirPath))
@@ -90,12 +85,8 @@ namespace VisionCommon
         /// </summary>
         public int ReloadPattern(PatternInfo patternInfo)
         {
-            var oldInfo = GetPatternInfo(patternInfo.GetPatternIndex());
-            if (oldInfo != null)
-            {
-                _patterns[oldInfo]?.Dispose();
-                _patterns.Remove(oldInfo);
-            }
+            // The old entry goes first: setting an equal key would keep the old PatternInfo.
+            DropPattern(patternInfo.GetPatternIndex());
 
             var pattern = CreatePattern(patternInfo);
             if (pattern == null)
@@ -104,6 +95,16 @@ namespace VisionCommon
             }
             _patterns[patternInfo] = pattern;
             return 0;
+        }
+
+        private void DropPattern(PatternIndex patternIndex)
+        {
+            var patternInfo = GetPatternInfo(patternIndex);
+            if (patternInfo != null)
+            {
+                _patterns[patternInfo]?.Dispose();
+                _patterns.Remove(patternInfo);
+            }
         }
 
         public int ClearPatterns(Dictionary<PatternInfo, IPatternFinder> patterns)

@@ -241,7 +241,7 @@ namespace MilPattern
         public void Draw(PatternResult patternResult, ICameraDisplay cameraDisplay, bool isFixturePattern = false)
         {
             DrawTrainROI(patternResult, cameraDisplay as IMilCameraDisplay, isFixturePattern);
-            MmfCommon.Draw(patternResult, cameraDisplay as IMilCameraDisplay, isFixturePattern, _resultContextId, _paramExt.FindROI.Clone() as ROI);
+            MmfCommon.Draw(patternResult, cameraDisplay as IMilCameraDisplay, isFixturePattern, _resultContextId, patternResult?.FindRoi);
         }
 
         private void DrawTrainROI(PatternResult patternResult, IMilCameraDisplay milCameraDisplay, bool isFixturePattern)

@@ -195,7 +195,7 @@ namespace MilPattern
 
         public void Draw(PatternResult patternResult, ICameraDisplay cameraDisplay, bool isFixturePattern = false)
         {
-            MmfCommon.Draw(patternResult, cameraDisplay as IMilCameraDisplay, isFixturePattern, _resultContextId, _paramExt.FindROI.Clone() as ROI);
+            MmfCommon.Draw(patternResult, cameraDisplay as IMilCameraDisplay, isFixturePattern, _resultContextId, patternResult?.FindRoi);
         }
 
         public System.Drawing.Bitmap GetThumbnail()

@@ -151,12 +151,12 @@ namespace VisionCommon
         }
 
         /// <summary>
-        /// The pattern's find ROI moved by the fixture's offset and turned by its rotation (a MIL
+        /// The pattern's find ROI moved by the fixture's offset, then turned by its rotation (a MIL
         /// angle) about the fixture's origin; without a fixture, the find ROI itself.
         /// </summary>
         public ROI GetFixtureROI(PatternInfo patternInfo, FixtureResult fixtureResult)
         {
-            var findRoi = GetFindROI(patternInfo) ?? new ROI();
+            var findRoi = GetFindROI(patternInfo)?.Clone() as ROI ?? new ROI();
             if (fixtureResult == null)
             {
                 return findRoi;
@@ -165,21 +165,23 @@ namespace VisionCommon
             var rotation = fixtureResult.Rotation ?? new Angle();
             var origin = fixtureResult.Origin ?? new ImagePoint(0, 0);
             var offset = fixtureResult.Offset ?? new ImagePoint(0, 0);
-            var center = MathUtil.Rotate(new ImagePoint(findRoi.CenterX, findRoi.CenterY), -rotation, origin);
-            findRoi.CenterX = center.X + offset.X;
-            findRoi.CenterY = center.Y + offset.Y;
+            var center = MathUtil.Rotate(new ImagePoint(findRoi.CenterX + offset.X, findRoi.CenterY + offset.Y), -rotation, origin);
+            findRoi.CenterX = center.X;
+            findRoi.CenterY = center.Y;
             findRoi.Angle = Angle.CreateWithDegree((findRoi.Angle?.Degree ?? 0) + rotation.Degree);
             return findRoi;
         }
 
         /// <summary>
-        /// Finds in the given ROI, or in the whole image when it is empty; the result keeps the ROI
-        /// it was found in.
+        /// Finds in the given ROI when a fixture moved it away from the pattern's own find ROI, else
+        /// with the pattern's own find; the result keeps the ROI it was found in.
         /// </summary>
         public PatternResult Find(PatternInfo patternInfo, object image, ROI findRoi)
         {
             var pattern = _patterns[patternInfo];
-            var result = ROI.IsNullOrEmpty(findRoi) ? pattern.Find(image) : pattern.Find(image, findRoi);
+            var ownRoi = pattern.GetFindROI() ?? new ROI();
+            bool isMoved = !ROI.IsNullOrEmpty(findRoi) && (findRoi.CenterX != ownRoi.CenterX || findRoi.CenterY != ownRoi.CenterY || findRoi.Angle?.Degree != ownRoi.Angle?.Degree);
+            var result = isMoved ? pattern.Find(image, findRoi) : pattern.Find(image);
             result.FindRoi = result.FindRoi ?? findRoi?.Clone() as ROI;
             return result;
         }

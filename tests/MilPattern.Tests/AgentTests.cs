@@ -153,33 +153,42 @@ namespace MilPattern.Tests
             }
         }
 
-        [Theory]
-        [InlineData(25, 0, 0, 45)]
-        [InlineData(0, 180, 30, 40)]
-        public void CycleFindMovesTheFindRoiByTheFixture(double offsetX, double rotation, double originX, double expectedCenterX)
+        private const string FixtureEntries = "[{'PatternId':1,'Info':{'PatternType':'PatternMatching','IsActivated':true}," +
+            "'TrainParam':{'TrainRoi':{'CenterX':60,'CenterY':60,'Width':70,'Height':70}},'RunParam':{'Acceptance':70,'AngleTolerance':{'Degree':30}}}," +
+            "{'PatternId':2,'Info':{'PatternType':'Blob','IsActivated':true,'PreProcParam':{'IsEnabled':true,'BinParam':{'Enabled':true," +
+            "'ThresholdLow':0,'ThresholdHigh':100,'ForegroundColor':'Black'}}},'FindRoi':{'CenterX':75,'CenterY':40,'Width':14,'Height':14}," +
+            "'RunParam':{'BlobParamExt':{'AreaLow':20,'AreaHigh':100}},'Fixture':1}]";
+
+        // An L-shaped part (200 on 30) centred at (cx, cy), turned counter-clockwise by degree, with a
+        // 7 x 7 hole 15 right of and 20 above its centre.
+        private static Func<int, int, int> LPart(double cx, double cy, double degree)
+        {
+            double c = Math.Cos(degree * Math.PI / 180), s = Math.Sin(degree * Math.PI / 180);
+            return (x, y) =>
+            {
+                double px = (x - cx) * c - (y - cy) * s, py = (x - cx) * s + (y - cy) * c;
+                bool hole = px >= 11.5 && px < 18.5 && py >= -23.5 && py < -16.5;
+                return !hole && px >= -25 && py >= -30 && (px < 25 && py < -5 || px < -5 && py < 25) ? 200 : 30;
+            };
+        }
+
+        [Fact]
+        public void CycleFindFindsTheFixturedFeatureOfAPartThatMovedAndTurned()
         {
             using (var host = new TestHost())
             {
-                var entries = Brightness("Fov");
-                // Bright only where the moved ROI lands: x 35..55, y 15..25.
-                var image = host.Image(60, 40, (x, y) => x >= 35 && x < 55 && y >= 15 && y < 25 ? 150 : 30);
-                Program.Teach(entries, image);
-                var agent = Program.GetAgent(entries[0]);
-                var patternInfo = agent.GetPatternInfo(Program.GetPatternInfo(entries[0]).GetPatternIndex());
-                var fixture = new FixtureResult
-                {
-                    Origin = new ImagePoint(originX, 20),
-                    Offset = new ImagePoint(offsetX, 0),
-                    Rotation = Angle.CreateWithDegree(rotation)
-                };
+                var entries = TestHost.Entries(FixtureEntries);
+                Program.Teach(entries, host.Image(200, 160, LPart(60, 60, 0)));
+                var turned = host.Image(200, 160, LPart(110, 80, 25));
 
-                using (var display = new CameraDisplay(image))
+                using (var display = new CameraDisplay(turned))
                 {
-                    Assert.Equal(eFoundStatus.NotFound, agent.FindPattern(patternInfo, image, display, null).Status);
-                    var result = agent.FindPattern(patternInfo, image, display, fixture);
-                    Assert.Equal(eFoundStatus.Found, result.Status);
-                    Assert.Equal(expectedCenterX, result.FindRoi.CenterX, 6);
-                    Assert.Equal(20, result.FindRoi.CenterY, 6);
+                    var lines = Program.Run(entries, turned, display);
+                    Assert.Contains("Found Blob", lines[2]);
+                    // The hole: (15, -20) turned by 25 degrees about (110, 80).
+                    var hole = lines[3].Split(' ').Where(part => part.Contains("=")).Take(2).Select(part => double.Parse(part.Substring(2))).ToArray();
+                    Assert.InRange(hole[0], 114.15, 116.15);
+                    Assert.InRange(hole[1], 54.53, 56.53);
                 }
             }
         }

@@ -124,11 +124,11 @@ namespace MilPattern.Tests
         }
 
         [Fact]
-        public void EdgeFinderReportsEdgesOnShapesAndNoneOnAFlatImage()
+        public void EdgeFinderWithAFindRoiReportsEdgesOnShapesAndNoneOnAFlatImageInTheCycleFind()
         {
             using (var host = new TestHost())
             {
-                var entries = TestHost.Entries(EdgeEntry.Replace("{0}", "{'ThresholdMode':'Medium'}"));
+                var entries = TestHost.Entries(EdgeEntry.Replace("{0}", "{'ThresholdMode':'Medium'},'FindRoi':{'CenterX':80,'CenterY':60,'Width':150,'Height':110}"));
                 var shapes = host.Image(160, 120, (x, y) => x > 20 && x < 70 && y > 25 && y < 90 || Math.Pow(x - 115, 2) + Math.Pow(y - 60, 2) < 625 ? 190 : 60);
                 Program.Teach(entries, shapes);
 

@@ -409,15 +409,14 @@ namespace MilPattern
     }
 
     /// <summary>
-    /// Builds on GetModResult and reads the shape sizes by the same index i. This assumes the
-    /// filtered list stays in the same order as the raw results, which does not hold once
-    /// GetModResult drops any occurrence.
+    /// Builds on GetModResult and reads each kept shape's sizes from its own MIL occurrence.
     /// </summary>
     private static List<ShapeModelFinderResult> GetShapeResult(MIL_ID contextId, MIL_ID contextResult, ImagePoint imageCenter, ROI findRoi)
     {
       List<ShapeModelFinderResult> shapes = new List<ShapeModelFinderResult>();
 
-      List<ModelFinderResult> mods = GetModResult(contextId, contextResult, imageCenter, findRoi);
+      List<int> occurrences = new List<int>();
+      List<ModelFinderResult> mods = GetModResult(contextId, contextResult, imageCenter, findRoi, occurrences);
       ModelFinderRunParam param = GetRunParam(contextId);
 
       for (int i = 0; i < mods.Count; i++)
@@ -428,11 +427,11 @@ namespace MilPattern
         double resultInnerRadius = 0;
         double resultOuterRadius = 0;
 
-        MIL.MmodGetResult(contextResult, i, RESULT_WIDTH, ref resultWidth);
-        MIL.MmodGetResult(contextResult, i, RESULT_HEIGHT, ref resultHeight);
-        MIL.MmodGetResult(contextResult, i, RESULT_RADIUS, ref resultRadius);
-        MIL.MmodGetResult(contextResult, i, RESULT_INNER_RADIUS, ref resultInnerRadius);
-        MIL.MmodGetResult(contextResult, i, RESULT_OUTER_RADIUS, ref resultOuterRadius);
+        MIL.MmodGetResult(contextResult, occurrences[i], RESULT_WIDTH, ref resultWidth);
+        MIL.MmodGetResult(contextResult, occurrences[i], RESULT_HEIGHT, ref resultHeight);
+        MIL.MmodGetResult(contextResult, occurrences[i], RESULT_RADIUS, ref resultRadius);
+        MIL.MmodGetResult(contextResult, occurrences[i], RESULT_INNER_RADIUS, ref resultInnerRadius);
+        MIL.MmodGetResult(contextResult, occurrences[i], RESULT_OUTER_RADIUS, ref resultOuterRadius);
 
         if (Math.Abs(mods[i].Angle.Degree) < param.AngleTolerance.Degree || 360 - mods[i].Angle.Degree < param.AngleTolerance.Degree)
         {
@@ -444,7 +443,7 @@ namespace MilPattern
       return shapes;
     }
 
-    private static List<ModelFinderResult> GetModResult(MIL_ID contextId, MIL_ID contextResult, ImagePoint imageCenter, ROI findRoi)
+    private static List<ModelFinderResult> GetModResult(MIL_ID contextId, MIL_ID contextResult, ImagePoint imageCenter, ROI findRoi, List<int> occurrences = null)
     {
       List<ModelFinderResult> mods = new List<ModelFinderResult>();
 
@@ -478,6 +477,7 @@ namespace MilPattern
                                         (new ImagePoint(resultPositionX, resultPositionY) - imageCenter) as ImagePoint,
                                         Angle.NormalizeAngle(Angle.CreateWithDegree(resultAngle)),
                                         resultScore));
+          occurrences?.Add(i);
         }
       }
 

@@ -120,6 +120,25 @@ namespace MilPattern.Tests
             }
         }
 
+        [Fact]
+        public void AKeptBoxReportsItsOwnSizesWhenAnotherOccurrenceIsDroppedByTheAngleTolerance()
+        {
+            using (var host = new TestHost())
+            {
+                var finder = TrainShape(eModelType.Box, eMilForegroundColor.White, width: 50, height: 30);
+                Set(finder, p => { p.Acceptance = 60; p.AngleTolerance = Angle.CreateWithDegree(20); p.ScaleTolerance = 0.1; });
+                // A 46 x 28 box turned 20 degrees, and an upright 55 x 33 box whose dark speck puts it second.
+                double c = Math.Cos(Math.PI / 9), s = Math.Sin(Math.PI / 9);
+                var image = host.Image(240, 160, (x, y) => Math.Abs(x - 170) < 4 && Math.Abs(y - 105) < 4 ? 100
+                    : Math.Abs((x - 60) * c - (y - 50) * s) < 23 && Math.Abs((x - 60) * s + (y - 50) * c) < 14 || Math.Abs(x - 180) < 27.5 && Math.Abs(y - 110) < 16.5 ? 220 : 100);
+
+                var kept = (ShapeModelFinderResult)finder.Find(image).Results.Single();
+                Assert.Equal(180, kept.ImagePosition.X, 0.6);
+                Assert.Equal(55, kept.Width, 0.6);
+                Assert.Equal(33, kept.Height, 0.6);
+            }
+        }
+
         [Theory]
         [InlineData(eMilForegroundColor.White, 30)]
         [InlineData(eMilForegroundColor.Black, 90)]

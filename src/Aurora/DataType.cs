@@ -2,8 +2,6 @@ namespace Aurora.Api.DataType
 {
     public class ImageSize
     {
-        public ImageSize() { }
-
         public ImageSize(int width, int height)
         {
             Width = width;
@@ -12,11 +10,6 @@ namespace Aurora.Api.DataType
 
         public int Width { get; set; }
         public int Height { get; set; }
-
-        public override string ToString()
-        {
-            return $"{Width}x{Height}";
-        }
     }
 
     public enum eRESULT

@@ -40,11 +40,6 @@ namespace VisionCommon
             point.Y = y;
             return point;
         }
-
-        public override string ToString()
-        {
-            return $"({X:0.00}, {Y:0.00})";
-        }
     }
 
     /// <summary>
@@ -100,11 +95,6 @@ namespace VisionCommon
         {
             return CreateWithDegree(Degree);
         }
-
-        public override string ToString()
-        {
-            return $"{Degree:0.00}";
-        }
     }
 
     /// <summary>
@@ -135,15 +125,7 @@ namespace VisionCommon
         public Angle Angle { get; set; } = new Angle();
 
         [JsonIgnore]
-        public ImagePoint Center
-        {
-            get { return new ImagePoint(CenterX, CenterY); }
-            set
-            {
-                CenterX = value.X;
-                CenterY = value.Y;
-            }
-        }
+        public ImagePoint Center => new ImagePoint(CenterX, CenterY);
 
         [JsonIgnore]
         public double Left => CenterX - Width / 2.0;

@@ -176,11 +176,6 @@ namespace VisionCommon
             return _isDirty;
         }
 
-        public void SetDirty()
-        {
-            _isDirty = true;
-        }
-
         public void CleanDirty()
         {
             _isDirty = false;

@@ -65,11 +65,6 @@ namespace VisionCommon
         public ImagePoint Origin { get; set; }
         public ImagePoint Offset { get; set; }
         public Angle Rotation { get; set; }
-
-        public override string ToString()
-        {
-            return $"Origin={Origin} Offset={Offset} Rotation={Rotation}";
-        }
     }
 
     public class BrightnessResult : BaseResult

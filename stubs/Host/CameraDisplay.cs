@@ -1,4 +1,4 @@
-// Stand-in for the host's camera display (IMilCameraDisplay): keeps the image it shows, draws the overlay it is asked for and saves both as PNG.
+// Stand-in for the host's camera display (IMilCameraDisplay): keeps the image it shows, draws the overlay it is asked for and saves one PNG, the image with its overlay.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -18,12 +18,6 @@ namespace Matrox.MatroxImagingLibrary
             return appId;
         }
 
-        public static void MappFree(MIL_ID appId)
-        {
-            MilObjects.Get<MilApplication>(appId);
-            MilObjects.Remove(appId);
-        }
-
         // No module is ever licensed.
         public static MIL_INT MappInquire(MIL_INT inquireType, ref MIL_INT userVar)
         {
@@ -72,12 +66,6 @@ namespace Matrox.MatroxImagingLibrary
         {
             systemId = MilObjects.Add(new MilSystem());
             return systemId;
-        }
-
-        public static void MsysFree(MIL_ID systemId)
-        {
-            MilObjects.Get<MilSystem>(systemId);
-            MilObjects.Remove(systemId);
         }
 
         public static MIL_ID MdispAlloc(MIL_ID systemId, ref MIL_ID displayId)

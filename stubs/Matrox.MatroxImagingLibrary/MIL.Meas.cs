@@ -89,7 +89,7 @@ namespace Matrox.MatroxImagingLibrary
             secondResult = values[1];
         }
 
-        // The sub-results (item 220): OriginFlag gives the points found in the sub-regions, PositionFlag the second set.
+        // The sub-results (item 220): OriginFlag gives the points found in the sub-regions, 2^30 the second set.
         public static void MmeasGetResult(MIL_ID markerOrResultId, MIL_INT resultType, double[] firstResultArray, double[] secondResultArray)
         {
             MilMarker marker = MilObjects.Get<MilMarker>(markerOrResultId);

@@ -9,7 +9,7 @@ namespace Matrox.MatroxImagingLibrary
     //   M_RESULT_VALUE_ARRAY 2^34, M_BINARY 2^35, M_EDGE_FIRST 2^36, M_EDGE_SECOND 2^37,
     //   BlobIndexFlag 2^38, CountFlag 2^39 ("number of entries of"), M_SYNCHRONOUS 2^40,
     //   M_PAIR_LEFT_EDGE 2^41; the measurement codes also carry 2^29 (OriginFlag, "origin
-    //   positions") and 2^30 (PositionFlag, "positions"): 2^29+220, 2^30+220, 2^39+218, 2^39+1009.
+    //   positions") and 2^30 ("positions"): 2^29+220, 2^30+220, 2^39+218, 2^39+1009.
     // - The raw numbers the first commit passes are the values of the named constants: timer
     //   reset/read 131073/196609, M_NEAREST_NEIGHBOR 64, M_CENTER_AND_DIMENSION 2 (+0x80 = filled),
     //   M_DRAW_DONT_CARE 8, M_IMAGE + M_PROC 60, M_OWNER_SYSTEM 10562, M_USE + M_DEFAULT 0x8000001.
@@ -47,7 +47,6 @@ namespace Matrox.MatroxImagingLibrary
         public const long M_PAIR_LEFT_EDGE = 1L << 41;
 
         internal const long OriginFlag = 1L << 29;
-        internal const long PositionFlag = 1L << 30;
         internal const long BlobIndexFlag = 1L << 38;
         internal const long CountFlag = 1L << 39;
         internal const int FilledFlag = 0x80;

@@ -36,7 +36,6 @@ namespace Matrox.MatroxImagingLibrary
             {
                 throw new ArgumentException($"Child {offX},{offY} {sizeX}x{sizeY} outside its parent {parent.SizeX}x{parent.SizeY}");
             }
-            Parent = parent;
             OwnerSystem = parent.OwnerSystem;
             Bands = parent.Bands;
             SizeX = sizeX;
@@ -51,7 +50,6 @@ namespace Matrox.MatroxImagingLibrary
         public int SizeY { get; }
         public int Bands { get; }
         public MIL_ID OwnerSystem { get; }
-        public MilBuffer Parent { get; }
 
         // Pixels the processing is limited to (row-major, SizeX * SizeY); null = the whole buffer.
         public bool[] Region { get; set; }

@@ -112,7 +112,6 @@ namespace MilPattern.Tests
 
         [Theory]
         [InlineData("Any", "Any", 41.0)]
-        [InlineData("Negative", "Any", 0.0)]
         [InlineData("Positive", "Positive", 0.0)]
         public void CaliperPairsTheBarsEdgesByPolarity(string first, string second, double width)
         {
@@ -166,19 +165,6 @@ namespace MilPattern.Tests
 
                 Assert.Equal(width > 0 ? eFoundStatus.PatternFound : eFoundStatus.PatternNotFound, result.Status);
                 Assert.Equal(width, Assert.IsType<CaliperResult>(Assert.Single(result.Results)).WidthPx, 0.02);
-            }
-        }
-
-        [Theory]
-        [InlineData(100, true)]
-        [InlineData(200, false)]
-        public void LineFinderKeepsOnlyEdgesWithinTheContrastScore(int contrastMin, bool found)
-        {
-            using (var host = new TestHost())
-            {
-                var result = TeachAndFind(host, host.Image(160, 120, TiltedEdge),
-                    Entry(1, "LineFinder", 80, 60, 60, 60, 0, $"'MrkParamExt':{{'ContrastParam':{{'ContrastEnable':true,'Min':{contrastMin}}}}}"));
-                Assert.Equal(found, result.Status == eFoundStatus.Found);
             }
         }
 

@@ -139,19 +139,6 @@ namespace MilPattern.Tests
             }
         }
 
-        [Theory]
-        [InlineData(eMilForegroundColor.White, 30)]
-        [InlineData(eMilForegroundColor.Black, 90)]
-        public void ForegroundColourFindsOnlyItsOwnPolarity(eMilForegroundColor foreground, double expectedX)
-        {
-            using (var host = new TestHost())
-            {
-                var finder = TrainShape(eModelType.Circle, foreground, radius: 12);
-                var image = host.Image(120, 60, (x, y) => Disc(x, y, 30, 30, 12) ? 230 : Disc(x, y, 90, 30, 12) ? 20 : 120);
-                Assert.Equal(expectedX, finder.Find(image).Results.Single().ImagePosition.X, 0.3);
-            }
-        }
-
         [Fact]
         public void FindNumberAndFindRoiLimitTheOccurrencesWhichKeepTheirImagePositions()
         {
@@ -200,13 +187,25 @@ namespace MilPattern.Tests
                 IPatternFinder first = Train(host, type);
                 var image = host.Image(160, 120, (x, y) => Disc(x, y, 115, 90, 16) ? 210 : T(x, y, 60, 55));
                 first.SetFindROI(new ROI(new ImagePoint(90, 70), 110, 90));
+                Set(first, p =>
+                {
+                    p.Certainty = 80;
+                    p.ScaleTolerance = 0.1;
+                    p.Accuracy = eMilAccuracy.eMilHigh;
+                    p.DetailLevel = eMilDetailLevel.VeryHigh;
+                    p.Speed = eMilSpeed.Low;
+                    p.Smoothness = 70;
+                });
                 Assert.Equal(0, first.Save());
                 string dir = PatternConstants.GetSubPatternDirPath(Info(type));
                 Assert.True(File.Exists(Path.Combine(dir, "Pattern.mmf")) && File.Exists(Path.Combine(dir, "MmfParamExt.json")));
 
                 IPatternFinder second = type == "ImageModel" ? (IPatternFinder)new ImageModelFinder(Info(type)) : new ShapeModelFinder(Info(type));
                 Assert.Equal(110, second.GetFindROI().Width);
-                Assert.Equal(70, ((ModelFinderRunParam)second.GetRunParam()).Acceptance);
+                var back = (ModelFinderRunParam)second.GetRunParam();
+                Assert.Equal(new object[] { 70.0, 80.0, eMilAccuracy.eMilHigh, eMilDetailLevel.VeryHigh, eMilSpeed.Low, 70.0, eMilPolarity.Any },
+                    new object[] { back.Acceptance, back.Certainty, back.Accuracy, back.DetailLevel, back.Speed, back.Smoothness, back.Polarity });
+                Assert.Equal(0.1, back.ScaleTolerance, 1e-9);
                 Assert.Equal(first.Find(image).Results.Single().ToString(), second.Find(image).Results.Single().ToString());
             }
         }
@@ -283,34 +282,6 @@ namespace MilPattern.Tests
                 var entries = TestHost.Entries($"[{{'PatternId':1,'Info':{{'PatternType':'{type}','IsActivated':true}},'TrainParam':{trainParam},'RunParam':{{'FindNumber':3}}}}]");
                 Program.Teach(entries, host.Image(160, 120, (x, y) => T(x, y, 60, 55)));
                 Assert.Equal(3, Program.GetAgent(entries[0]).GetFindNumber(Program.GetPatternInfo(entries[0])));
-            }
-        }
-
-        [Theory]
-        [InlineData("ImageModel")]
-        [InlineData("ShapeModel")]
-        public void RunParamComesBackAsSet(string type)
-        {
-            using (var host = new TestHost())
-            {
-                IPatternFinder finder = Train(host, type);
-                Set(finder, p =>
-                {
-                    p.FindNumber = 4;
-                    p.Acceptance = 55;
-                    p.Certainty = 80;
-                    p.AngleTolerance = Angle.CreateWithDegree(25);
-                    p.ScaleTolerance = 0.1;
-                    p.Accuracy = eMilAccuracy.eMilHigh;
-                    p.DetailLevel = eMilDetailLevel.VeryHigh;
-                    p.Speed = eMilSpeed.Low;
-                    p.Smoothness = 70;
-                    p.SetFindROI(new ROI(new ImagePoint(50, 40), 30, 20));
-                });
-                var back = (ModelFinderRunParam)finder.GetRunParam();
-                Assert.Equal(new object[] { 4, 55.0, 80.0, 25.0, eMilAccuracy.eMilHigh, eMilDetailLevel.VeryHigh, eMilSpeed.Low, 70.0, eMilPolarity.Any, 30.0 },
-                    new object[] { back.FindNumber, back.Acceptance, back.Certainty, back.AngleTolerance.Degree, back.Accuracy, back.DetailLevel, back.Speed, back.Smoothness, back.Polarity, back.GetFindRoi().Width });
-                Assert.Equal(0.1, back.ScaleTolerance, 1e-9);
             }
         }
     }

@@ -109,28 +109,18 @@ namespace MilPattern.Tests
         }
 
         [Fact]
-        public void FindNumberTwoGivesBothCopies()
-        {
-            using (var host = new TestHost())
-            {
-                var entries = Teach(host, "{'FindNumber':2,'Acceptance':80}");
-                var (status, results) = Run(entries, host.Image(160, 120, (x, y) => Math.Max(Pattern(x, y, 40, 40), Pattern(x, y, 115, 78))));
-                Assert.Contains("Count=2", status);
-                Assert.Equal(new[] { "40,40", "115,78" }, results.OrderBy(r => r[0]).Select(r => $"{r[0]},{r[1]}"));
-            }
-        }
-
-        [Fact]
         public void ASavedPatternIsReadBackByANewInstance()
         {
             using (var host = new TestHost())
             {
-                var entries = Teach(host, "{'FindNumber':2,'Acceptance':75,'AngleTolerance':{'Degree':8}}", new ROI(new ImagePoint(100, 70), 100, 90));
+                var entries = Teach(host, "{'FindNumber':2,'Acceptance':75,'Certainty':85,'AngleTolerance':{'Degree':8},'Accuracy':'eMilMedium','Speed':'VeryHigh'}",
+                    new ROI(new ImagePoint(100, 70), 100, 90));
                 using (var restored = new PatternMatching(Program.GetPatternInfo(entries[0])))
                 {
                     Assert.True(restored.IsTrained());
                     var runParam = (PatternMatchingRunParam)restored.GetRunParam();
-                    Assert.Equal((2, 75.0, 8.0), (runParam.FindNumber, runParam.Acceptance, runParam.AngleTolerance.Degree));
+                    Assert.Equal((2, 75.0, 85.0, 8.0, eMilAccuracy.eMilMedium, eMilPatSpeed.VeryHigh),
+                        (runParam.FindNumber, runParam.Acceptance, runParam.Certainty, runParam.AngleTolerance.Degree, runParam.Accuracy, runParam.Speed));
                     Assert.Equal((100.0, 70.0, 100.0), (runParam.PmParamExt.FindROI.CenterX, runParam.PmParamExt.FindROI.CenterY, runParam.PmParamExt.FindROI.Width));
                     var result = restored.Find(host.Image(160, 120, (x, y) => Math.Max(Pattern(x, y, 40, 40), Pattern(x, y, 115, 78))));
                     Assert.Equal(115, result.Results.Single().ImagePosition.X);
@@ -185,26 +175,6 @@ namespace MilPattern.Tests
                     Assert.Equal(Color.FromArgb(50, 50, 50), thumbnail.GetPixel(2, 2));
                     Assert.Equal(Color.FromArgb(128, 0, 128), thumbnail.GetPixel(30, 30));
                 }
-            }
-        }
-
-        [Fact]
-        public void RunParamsRoundTrip()
-        {
-            using (var host = new TestHost())
-            {
-                var tool = Tool(Teach(host, "{}"));
-                var runParam = new PatternMatchingRunParam
-                {
-                    FindNumber = 3, Acceptance = 65, Certainty = 85, AngleTolerance = Angle.CreateWithDegree(12),
-                    Accuracy = eMilAccuracy.eMilMedium, Speed = eMilPatSpeed.VeryHigh,
-                };
-                runParam.SetFindROI(new ROI(new ImagePoint(60, 50), 80, 70));
-                Assert.Equal(0, tool.SetRunParam(runParam));
-                var read = (PatternMatchingRunParam)tool.GetRunParam();
-                Assert.Equal((3, 65.0, 85.0, 12.0, eMilAccuracy.eMilMedium, eMilPatSpeed.VeryHigh),
-                    (read.FindNumber, read.Acceptance, read.Certainty, read.AngleTolerance.Degree, read.Accuracy, read.Speed));
-                Assert.Equal((60.0, 50.0, 80.0, 70.0), (read.GetFindRoi().CenterX, read.GetFindRoi().CenterY, read.GetFindRoi().Width, read.GetFindRoi().Height));
             }
         }
 

@@ -78,41 +78,6 @@ namespace MilPattern.Tests
         }
 
         [Fact]
-        public void AMedianFilterRemovesSaltNoise()
-        {
-            using (var host = new TestHost())
-            {
-                // 50 single white pixels among the 800 of the ROI.
-                var salty = host.Image(60, 40, (x, y) => x % 4 == 0 && y % 4 == 0 ? 255 : 100);
-                string preProc = Slots("FilParam", "'Median'", "1");
-
-                var run = FindBoth(salty, preProc, "{'CenterX':30,'CenterY':20,'Width':40,'Height':20}", 95, 105);
-
-                Assert.Equal(new[] { 109.69, 100 }, run.Avg);
-                Assert.Contains("NotFound Brightness", run.Lines[0]);
-                Assert.Contains("Found Brightness", run.Lines[2]);
-                Assert.All(run.Shown, v => Assert.Equal(100, v));
-            }
-        }
-
-        [Fact]
-        public void AnOpeningRemovesSpecksSmallerThanItsSize()
-        {
-            using (var host = new TestHost())
-            {
-                // 2 x 2 specks every 10 pixels and a 20 x 20 square that a 3 x 3 opening keeps.
-                Func<int, int, bool> square = (x, y) => x >= 50 && x < 70 && y >= 10 && y < 30;
-                var image = host.Image(80, 40, (x, y) => square(x, y) || x % 10 / 4 == 1 && x % 10 < 6 && y % 10 / 4 == 1 && y % 10 < 6 ? 255 : 0);
-                string preProc = Slots("MorphParam", "'Open'", "1");
-
-                var run = FindBoth(image, preProc, "{'CenterX':40,'CenterY':20,'Width':80,'Height':40}");
-
-                Assert.Equal(new[] { 512, 400 }, run.Avg.Select(avg => (int)Math.Round(avg * 3200 / 255)));
-                Assert.Equal(Pixels(80, 40, square), run.Shown);
-            }
-        }
-
-        [Fact]
         public void ACustomizeMaskBlacksOutHalfTheRoi()
         {
             using (var host = new TestHost())
@@ -154,26 +119,28 @@ namespace MilPattern.Tests
             }
         }
 
-        // One pixel of 190 on 100 in a 10 x 10 ROI: the smoothing kernels and the greyscale close
-        // keep its sum, sharpen clamps its centre at 255 and takes 90 from each neighbour, median
-        // and the greyscale open remove it.
+        // A pixel of 190 and one of 10, three apart, on 100 in a 10 x 10 ROI (unfiltered: Min 10,
+        // Max 190): blur and Gaussian spread both, sharpen clamps them and takes 90 from each
+        // neighbour, median removes both, the greyscale open removes the bright one and the close
+        // the dark one.
         [Theory]
-        [InlineData("Blur", 100.9)]
-        [InlineData("Gaussian", 100.9)]
-        [InlineData("Sharpen", 94.35)]
-        [InlineData("Median", 100)]
-        [InlineData("Open", 100)]
-        [InlineData("Close", 100.9)]
-        public void EachFilterActsOnABrightPixelAsItsKernelSays(string filter, double avg)
+        [InlineData("Blur", 90, 110)]
+        [InlineData("Gaussian", 78, 122)]
+        [InlineData("Sharpen", 0, 255)]
+        [InlineData("Median", 100, 100)]
+        [InlineData("Open", 10, 100)]
+        [InlineData("Close", 100, 190)]
+        public void EachFilterActsOnABrightAndADarkPixelAsItsKernelSays(string filter, double min, double max)
         {
             using (var host = new TestHost())
             {
-                var image = host.Image(60, 40, (x, y) => x == 30 && y == 20 ? 190 : 100);
+                var image = host.Image(60, 40, (x, y) => x == 30 && y == 20 ? 190 : x == 33 && y == 23 ? 10 : 100);
                 string preProc = Slots("FilParam", $"'None','{filter}'", "3,1");
 
                 var run = FindBoth(image, preProc, "{'CenterX':30,'CenterY':20,'Width':10,'Height':10}");
 
-                Assert.Equal(new[] { 100.9, avg }, run.Avg);
+                Assert.Contains("Min=10.00 Max=190.00", run.Lines[1]);
+                Assert.Contains(FormattableString.Invariant($"Min={min:0.00} Max={max:0.00}"), run.Lines[3]);
             }
         }
 

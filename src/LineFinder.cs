@@ -64,6 +64,7 @@ namespace MilPattern
 				return -14000;
 			}
 
+			FreeContexts();
 			_contextId = MilMeasureCommon.LoadContext((MIL_ID)_patternInfo.MilSystemId, filePath);
 
 			_paramExt = LoadParamExt();

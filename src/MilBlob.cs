@@ -113,9 +113,14 @@ namespace MilPattern
             }
 
             MIL_ID grayImage = MilEnvironment.ConvertToGray(image);
-            PatternResult result = FindInternal(contextId, resultContextId, grayImage, findRoi, paramExt);
-            MilEnvironment.FreeImage(grayImage);
-            return result;
+            try
+            {
+                return FindInternal(contextId, resultContextId, grayImage, findRoi, paramExt);
+            }
+            finally
+            {
+                MilEnvironment.FreeImage(grayImage);
+            }
         }
 
         /// <summary>
@@ -134,15 +139,15 @@ namespace MilPattern
                 // in image coordinates.
                 MIL.MblobCalculate(contextId, image, MIL.M_NULL, resultContextId);
                 ImagePoint imageCenter = MilEnvironment.GetImageCenter(image);
-                patternResult = ExtractResults(resultContextId, imageCenter, findRoi, paramExt);
+                patternResult = ExtractResults(resultContextId, imageCenter, new ROI(), paramExt);
             }
             else
             {
                 // The ROI actually cropped is returned, because positions found in the crop must
-                // be shifted by that ROI and not by the requested one.
+                // be shifted by that ROI and not by the requested one; null when the search failed.
                 ROI crpdFindRoi = FindWithCropImage(contextId, resultContextId, image, findRoi);
                 ImagePoint imageCenter = MilEnvironment.GetImageCenter(image);
-                patternResult = ExtractResults(resultContextId, imageCenter, crpdFindRoi, paramExt);
+                patternResult = crpdFindRoi == null ? GetNotFoundPatternResult() : ExtractResults(resultContextId, imageCenter, crpdFindRoi, paramExt);
             }
 
             // MappTimer reports seconds; the value is stored in milliseconds, for example 0.0125 s
@@ -177,6 +182,7 @@ namespace MilPattern
             catch (Exception ex)
             {
                 _Logger.E(ex.Message, "FindWithCropImage");
+                return null;
             }
             finally
             {

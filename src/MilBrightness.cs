@@ -29,9 +29,14 @@ namespace MilPattern
             }
 
             MIL_ID grayImage = MilEnvironment.ConvertToGray(image);
-            PatternResult result = FindInternal(grayImage, findRoi, paramExt);
-            MilEnvironment.FreeImage(grayImage);
-            return result;
+            try
+            {
+                return FindInternal(grayImage, findRoi, paramExt);
+            }
+            finally
+            {
+                MilEnvironment.FreeImage(grayImage);
+            }
         }
 
         private static PatternResult FindInternal(MIL_ID image, ROI findRoi, BrightnessParamExt paramExt)

@@ -128,10 +128,16 @@ namespace MilPattern
 			if (MilCommon.MilEnvironment.IsColorImage(image))
 			{
 				// The marker search runs on a gray copy of a color image. The copy is freed right
-				// after the search, and results stay in the context.
+				// after the search, also when it throws, and results stay in the context.
 				MIL_ID imgGray = MilEnvironment.ConvertToGray(image);
-				MIL.MmeasFindMarker(MIL.M_DEFAULT, imgGray, contextId, MIL.M_DEFAULT);
-				MilEnvironment.FreeImage(imgGray);
+				try
+				{
+					MIL.MmeasFindMarker(MIL.M_DEFAULT, imgGray, contextId, MIL.M_DEFAULT);
+				}
+				finally
+				{
+					MilEnvironment.FreeImage(imgGray);
+				}
 			}
 			else
 			{

@@ -247,15 +247,19 @@ namespace MilPattern
 
         public static PatternResult Find(MIL_ID contextId, MIL_ID resultContextId, MIL_ID image, ROI findRoi)
         {
-            // The gray copy is freed after the search. If FindInternal throws, the copy is not
-            // freed.
+            // The gray copy is freed after the search, also when FindInternal throws.
             if (MilEnvironment.IsColorImage(image))// Color image
             {
                 // Convert to grayscale
                 MIL_ID monoImage = MilEnvironment.ConvertToGray(image);
-                var result = FindInternal(contextId, resultContextId, monoImage, findRoi);
-                MilEnvironment.FreeImage(monoImage);
-                return result;
+                try
+                {
+                    return FindInternal(contextId, resultContextId, monoImage, findRoi);
+                }
+                finally
+                {
+                    MilEnvironment.FreeImage(monoImage);
+                }
             }
             else // Grayscale image
             {
@@ -275,15 +279,15 @@ namespace MilPattern
                 if (ROI.IsNullOrEmpty(findRoi))
                 {
                     MIL.MpatFind(contextId, image, resultContextId);
-                    patternResult = ExtractResults(resultContextId, MilEnvironment.GetImageCenter(image), findRoi);
+                    patternResult = ExtractResults(resultContextId, MilEnvironment.GetImageCenter(image), new ROI());
                 }
                 else
                 {
                     // The returned ROI is the one actually cropped, which can be smaller than
                     // findRoi after fitting to the image; results must be offset by it, not by
-                    // findRoi.
+                    // findRoi. It is null when the search failed.
                     var cropedRoi = FindWithCropImage(contextId, resultContextId, image, findRoi);
-                    patternResult = ExtractResults(resultContextId, MilEnvironment.GetImageCenter(image), cropedRoi);
+                    patternResult = cropedRoi == null ? GetNotFoundPatternResult() : ExtractResults(resultContextId, MilEnvironment.GetImageCenter(image), cropedRoi);
                 }
             }
             else
@@ -301,8 +305,8 @@ namespace MilPattern
 
         /// <summary>
         /// Searches only inside findRoi by cropping the image first. Any exception is logged and
-        /// swallowed, so the result context then holds whatever the last find left there. The crop
-        /// is always freed, including on failure.
+        /// null is returned, as the result context then holds whatever the last find left there.
+        /// The crop is always freed, including on failure.
         /// </summary>
         private static ROI FindWithCropImage(MIL_ID contextId, MIL_ID resultContextId, MIL_ID image, ROI findRoi)
         {
@@ -321,6 +325,7 @@ namespace MilPattern
             catch (System.Exception exp)
             {
                 _Logger.E(exp.Message);
+                return null;
             }
             finally
             {
@@ -673,11 +678,11 @@ namespace MilPattern
         public static void DrawMaskImage(MIL_ID contextId, MIL_ID overalyId)
         {
 
-            // The gray mask buffer is not freed after being copied to the overlay.
             var grayMaskImage = GetGrayMaskImage(contextId);
             if (grayMaskImage != MIL.M_NULL)
             {
                 MilPatternMatching.ConvertMaskGrayToColorImage(grayMaskImage, overalyId);
+                MilEnvironment.FreeImage(grayMaskImage);
             }
         }
 

@@ -302,18 +302,22 @@ namespace MilPattern
     }
 
     /// <summary>
-    /// Color images are searched on a gray copy, which is freed after the search. Results keep the
-    /// coordinates of the input image.
+    /// Color images are searched on a gray copy, which is freed after the search, also when it
+    /// throws. Results keep the coordinates of the input image.
     /// </summary>
     public static PatternResult Find(MIL_ID contextId, MIL_ID resultContextId, MIL_ID image, ROI findRoi, bool isShape = false)
     {
       if (MilEnvironment.IsColorImage(image))
       {
         MIL_ID grayImageId = MilEnvironment.ConvertToGray(image);
-        PatternResult result = FindInternal(contextId, resultContextId, grayImageId, findRoi, isShape);
-
-        MilEnvironment.FreeImage(grayImageId);
-        return result;
+        try
+        {
+          return FindInternal(contextId, resultContextId, grayImageId, findRoi, isShape);
+        }
+        finally
+        {
+          MilEnvironment.FreeImage(grayImageId);
+        }
       }
       else
       {
@@ -332,14 +336,15 @@ namespace MilPattern
         if (ROI.IsNullOrEmpty(findRoi))
         {
           MIL.MmodFind(contextId, image, resultContextId);
-          result = ExtractResults(contextId, resultContextId, image.GetImageCenter(), findRoi, isShape: isShape);
+          result = ExtractResults(contextId, resultContextId, image.GetImageCenter(), new ROI(), isShape: isShape);
         }
         else
         {
           // The ROI that was actually searched, possibly clipped to the image, is used as the
           // offset base for results, because positions from the crop are relative to that ROI.
+          // It is null when the search failed.
           ROI intersectedFindRoi = FindWithCropImage(contextId, resultContextId, image, findRoi);
-          result = ExtractResults(contextId, resultContextId, image.GetImageCenter(), intersectedFindRoi, isShape: isShape);
+          result = intersectedFindRoi == null ? GetNotFoundPatternResult() : ExtractResults(contextId, resultContextId, image.GetImageCenter(), intersectedFindRoi, isShape: isShape);
         }
       }
       else
@@ -356,8 +361,7 @@ namespace MilPattern
 
     /// <summary>
     /// The ROI is clipped to the image size before cropping. If cropping or searching throws, the
-    /// error is only logged and the clipped ROI is still returned, so the caller reads whatever the
-    /// result buffer holds.
+    /// error is logged and null is returned, as the result buffer then holds an earlier search.
     /// </summary>
     private static ROI FindWithCropImage(MIL_ID contextId, MIL_ID resultContextId, MIL_ID image, ROI findRoi)
     {
@@ -379,6 +383,7 @@ namespace MilPattern
       catch (Exception r)
       {
         _Logger.E(r.Message, "FindWithCropImage");
+        return null;
       }
       finally
       {
@@ -467,7 +472,7 @@ namespace MilPattern
         MIL.MmodGetResult(contextResult, i, MIL.M_ANGLE, ref resultAngle);
 
         // Positions from a crop are relative to the crop, so the ROI's top-left corner is added.
-        // With an empty ROI the added offset is whatever Left and Top hold.
+        // A search of the whole image passes an empty ROI, which adds nothing.
         resultPositionX += findRoi.Left;
         resultPositionY += findRoi.Top;
 

@@ -539,7 +539,7 @@ namespace MilPattern
                 grayModelImage, MIL.M_EQUAL, 255);
 
             // メモリの後始末
-            MilEnvironment.ClearImage(grayModelImage);
+            MilEnvironment.FreeImage(grayModelImage);
         }
 
         /// <summary>

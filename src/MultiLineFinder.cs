@@ -52,7 +52,7 @@ namespace MilPattern
                 return (int)eRESULT.RESULT_ERR_LOAD_FILE;
             }
 
-            // Unlike Caliper, the current context is not freed before loading.
+            FreeContexts();
             _contextId = MilMeasureCommon.LoadContext(_patternInfo.MilSystemId, filePath);
 
             return 0;

@@ -82,6 +82,11 @@ namespace MilPattern.Tests
                 var blob = Assert.IsType<BlobResult>(Assert.Single(Find(entries[0], binary).Results));
                 Assert.Equal(100.0, blob.ImagePosition.X, 6);
                 Assert.Equal(30.0, blob.ImagePosition.Y, 6);
+
+                // Without a ROI the whole image is searched; a ROI off the image finds nothing.
+                var tool = Program.GetAgent(entries[0]).GetPattern(Program.GetPatternInfo(entries[0]).GetPatternIndex());
+                Assert.Equal(100.0, Assert.Single(tool.Find(binary, null).Results).ImagePosition.X, 6);
+                Assert.Equal(eFoundStatus.NotFound, tool.Find(binary, new ROI(new ImagePoint(300, 300), 20, 20)).Status);
             }
         }
 

@@ -150,6 +150,10 @@ namespace MilPattern.Tests
                 var inRoi = finder.Find(image, new ROI(new ImagePoint(120, 25), 40, 40)).Results.Single();
                 Assert.Equal(125, inRoi.ImagePosition.X, 0.3);
                 Assert.Equal(25, inRoi.ImagePosition.Y, 0.3);
+
+                // Without a ROI the whole image is searched; a ROI off the image finds nothing.
+                Assert.Equal(2, finder.Find(image, null).Results.Count());
+                Assert.Equal(eFoundStatus.NotFound, finder.Find(image, new ROI(new ImagePoint(300, 300), 20, 20)).Status);
             }
         }
 

@@ -188,6 +188,10 @@ namespace MilPattern.Tests
                 // Reaches past the image's right and bottom edges, so it is fitted to the image.
                 var result = tool.Find(image, new ROI(new ImagePoint(130, 90), 110, 80));
                 Assert.Equal((115.0, 78.0), (result.Results.Single().ImagePosition.X, result.Results.Single().ImagePosition.Y));
+
+                // Without a ROI the whole image is searched; a ROI off the image finds nothing.
+                Assert.Equal(new[] { 40.0, 115.0 }, tool.Find(image, null).Results.Select(r => r.ImagePosition.X).OrderBy(x => x));
+                Assert.Equal(eFoundStatus.NotFound, tool.Find(image, new ROI(new ImagePoint(300, 300), 20, 20)).Status);
             }
         }
 

@@ -164,9 +164,10 @@ namespace MilPattern
             // code is reported.
             if (status == 0)
             {
-                // Initial buffer capacity for the decoded text.
-                int strLength = 64;
-                StringBuilder strBuilder = new StringBuilder(strLength);
+                // The buffer is sized to the decoded text, terminating null included.
+                MIL_INT strLength = 0;
+                MIL.McodeGetResult(contextResult, 0, MIL.M_GENERAL, MIL.M_STRING_SIZE + MIL.M_TYPE_MIL_INT, ref strLength);
+                StringBuilder strBuilder = new StringBuilder((int)strLength);
                 MIL.McodeGetResult(contextResult, 0, MIL.M_GENERAL, MIL.M_STRING, strBuilder);
 
                 double x = 0.0;

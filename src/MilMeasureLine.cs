@@ -135,7 +135,7 @@ namespace MilPattern
             {
                 double x = 0.0;
                 double y = 0.0;
-                MIL.MmeasGetResult(contextId, MIL.M_POSITION_X + MIL.M_TYPE_DOUBLE, ref x, ref y);
+                MIL.MmeasGetResult(contextId, MIL.M_POSITION + MIL.M_TYPE_DOUBLE, ref x, ref y);
 
                 double angle = 0.0;
                 MIL.MmeasGetResult(contextId, MIL.M_ANGLE + MIL.M_TYPE_DOUBLE, ref angle);

@@ -61,7 +61,9 @@ namespace Matrox.MatroxImagingLibrary
             {
                 throw new ArgumentException($"McodeGetResult: unknown string result {(long)resultType}");
             }
-            resultString.Clear().Append(MilObjects.Get<MilCodeResult>(codeResultId).Codes[(int)codeIndex].Text);
+            // As a native call fills the caller's buffer: at most Capacity characters of the text.
+            string text = MilObjects.Get<MilCodeResult>(codeResultId).Codes[(int)codeIndex].Text;
+            resultString.Clear().Append(text, 0, Math.Min(text.Length, resultString.Capacity));
         }
 
         // M_DATA_FORMAT reads the code type of the first model; M_MODEL_PRESENT the number of models.
@@ -211,6 +213,10 @@ namespace Matrox.MatroxImagingLibrary
             if (type == M_ANGLE)
             {
                 return code.Angle;
+            }
+            if (type == M_STRING_SIZE)
+            {
+                return code.Text.Length + 1;
             }
             throw new ArgumentException($"McodeGetResult: unknown result type {resultType}");
         }

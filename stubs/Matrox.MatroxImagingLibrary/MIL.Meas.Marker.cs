@@ -13,7 +13,7 @@ namespace Matrox.MatroxImagingLibrary
     {
         // Raw codes of the first commit (see MIL.cs) and the ePolarity numbers.
         internal const long BoxCenter = 46080, BoxSize = 41984, BoxAngle = 62464, SubPositionCount = 218, SubResults = 220;
-        private const long NumberOfPositions = MIL.CountFlag + 1009, Position = 1026, PairScore = 0x10800000;
+        private const long NumberOfPositions = MIL.CountFlag + 1009, PairScore = 0x10800000;
         private const int Positive = 2, Negative = -2, Opposite = 3;
 
         private double _cx, _cy, _ux, _uy;
@@ -98,7 +98,8 @@ namespace Matrox.MatroxImagingLibrary
             {
                 SubPositions.AddRange(first.Take(keep).Select(e => Point(line1[0] + line1[1] * e[0], e[0])));
                 StoreLine(line1, 0);
-                Results[MIL.M_POSITION_X] = Results[Position] = Point(line1[0], 0);
+                Results[MIL.M_POSITION] = Point(line1[0], 0);
+                Results[MIL.M_POSITION_X] = new[] { Results[MIL.M_POSITION][0], 0 };
                 Results[MIL.M_CONTRAST] = new[] { first.Average(e => e[2]), 0 };
                 Results[MIL.M_STRENGTH] = new[] { first.Average(e => e[3]), 0 };
                 return;
@@ -110,7 +111,8 @@ namespace Matrox.MatroxImagingLibrary
             StoreLine(line1, MIL.M_EDGE_FIRST);
             Results[MIL.M_EDGE_FIRST_X] = p1;
             Results[MIL.M_EDGE_SECOND_X] = p2;
-            Results[MIL.M_POSITION_X] = Results[Position] = new[] { (p1[0] + p2[0]) / 2, (p1[1] + p2[1]) / 2 };
+            Results[MIL.M_POSITION] = new[] { (p1[0] + p2[0]) / 2, (p1[1] + p2[1]) / 2 };
+            Results[MIL.M_POSITION_X] = new[] { Results[MIL.M_POSITION][0], 0 };
             Results[MIL.M_WIDTH] = new[] { Math.Abs(equation2[0] * p1[0] + equation2[1] * p1[1] + equation2[2]), 0 };
         }
 

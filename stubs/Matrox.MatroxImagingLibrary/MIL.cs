@@ -12,12 +12,13 @@ namespace Matrox.MatroxImagingLibrary
     //   positions") and 2^30 ("positions"): 2^29+220, 2^30+220, 2^39+218, 2^39+1009.
     // - The raw numbers the first commit passes are the values of the named constants: timer
     //   reset/read 131073/196609, M_NEAREST_NEIGHBOR 64, M_CENTER_AND_DIMENSION 2 (+0x80 = filled),
-    //   M_DRAW_DONT_CARE 8, M_IMAGE + M_PROC 60, M_OWNER_SYSTEM 10562, M_USE + M_DEFAULT 0x8000001.
-    //   Raw codes with no name (Mmeas box 46080/41984/62464/152576, 218, 220, 1009, 1026, 0x10800000,
+    //   M_DRAW_DONT_CARE 8, M_IMAGE + M_PROC 60, M_OWNER_SYSTEM 10562, M_USE + M_DEFAULT 0x8000001,
+    //   M_POSITION 1026 (a position's X and Y; M_POSITION_X gives X alone).
+    //   Raw codes with no name (Mmeas box 46080/41984/62464/152576, 218, 220, 1009, 0x10800000,
     //   Mpat inquiries 2,3,6,7,15,16, Mmod 127..130, 64, 234, 235, 317, 65536, Mim 16, 32, 23, 81, 82,
     //   kernels 0x900000.., 0x90001E, MimRank 65536, Mblob 128, 209, 4096, Mcode 67108864, 2, 2048, 21,
     //   4096) are read as these raw numbers by the module that receives them.
-    // - Every other named constant has its own value in 5001..5118, so no two collide; none is
+    // - Every other named constant has its own value in 5001..5119, so no two collide; none is
     //   below 5000 or equal to a raw code above. Enums cast to MIL values use these numbers.
     // - Colours: 0x40000000 marks a packed colour r | g << 8 | b << 16 (M_RGB888, M_COLOR_*,
     //   GraphicColors); a value 0..255 without it is a grey level. ColorToGrey gives the grey of either.
@@ -32,6 +33,7 @@ namespace Matrox.MatroxImagingLibrary
         public const int M_IMAGE = 40;
         public const int M_NEAREST_NEIGHBOR = 64;
         public const int M_OWNER_SYSTEM = 10562;
+        public const int M_POSITION = 1026;
         public const int M_TIMER_RESET = 131073;
         public const int M_TIMER_READ = 196609;
         public const int M_COLOR_GREEN = 0x4000FF00;
@@ -170,6 +172,7 @@ namespace Matrox.MatroxImagingLibrary
         public const int M_Y_THICKNESS = 5116;
         public const int M_RGB_TO_L = 5117;
         public const int M_LICENSE_MODULES = 5118;
+        public const int M_STRING_SIZE = 5119;
 
         public static MIL_INT M_RGB888(int red, int green, int blue) => ColorFlag | (red & 0xFF) | (green & 0xFF) << 8 | (blue & 0xFF) << 16;
 

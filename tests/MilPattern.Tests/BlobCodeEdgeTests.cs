@@ -107,6 +107,8 @@ namespace MilPattern.Tests
                 Assert.InRange(read.ImagePosition.Y, 58, 62);
                 Assert.Equal(eFoundStatus.NotFound, Find(entries[0], host.Image(160, 120, (x, y) => 210)).Status);
                 Assert.Equal(eFoundStatus.NotFound, Find(entries[0], Code(host, "DataMatrix", "LOT-0042")).Status);
+                string longText = string.Concat(Enumerable.Repeat("LOT-0042/", 8));
+                Assert.Equal(longText, ((CodeResult)Assert.Single(Find(entries[0], Code(host, "QRCode", longText)).Results)).Code);
             }
         }
 

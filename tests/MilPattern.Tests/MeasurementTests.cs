@@ -229,7 +229,8 @@ namespace MilPattern.Tests
                 using (var lineFinder = new LineFinder(Program.GetPatternInfo(entry)))
                 {
                     var result = lineFinder.Find(image, new ROI(100, 60, 30, 40, new Angle()));
-                    Assert.Equal(100.5, Assert.Single(result.Results).ImagePosition.X, 0.05);
+                    var position = Assert.Single(result.Results).ImagePosition;
+                    Assert.Equal((100.5, 60.0), (Math.Round(position.X, 1), Math.Round(position.Y, 1)));
                     Assert.Equal(60, lineFinder.GetFindROI().CenterX);
                 }
             }

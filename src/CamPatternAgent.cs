@@ -157,6 +157,7 @@ namespace MilPattern
             {
                 _logger.I($"{patternInfo} : NOT activated", nameof(FindPattern));
                 findResult = pattern.GetNotFoundPatternResult();
+                findResult.FindRoi = findROI.Clone() as ROI;
             }
             else
             {
@@ -177,9 +178,11 @@ namespace MilPattern
                     }
                     catch (Exception e)
                     {
-                        // An exception here is only logged; findResult stays as the empty result
-                        // created above and is still logged and returned.
-                        _logger.I(e.Message ?? "", nameof(FindPattern));
+                        // An exception here is logged as an error; findResult is the pattern's
+                        // NotFound result with the fixture region, and is still logged and returned.
+                        _logger.E(e.Message ?? "", nameof(FindPattern));
+                        findResult = pattern.GetNotFoundPatternResult();
+                        findResult.FindRoi = findROI.Clone() as ROI;
                     }
                     finally
                     {

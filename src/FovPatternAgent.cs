@@ -149,6 +149,7 @@ namespace MilPattern
             {
                 _logger.I($"{patternInfo} : NOT activated", nameof(FindPattern));
                 patternResult = pattern.GetNotFoundPatternResult();
+                patternResult.FindRoi = findRoi.Clone() as ROI;
             }
             else
             {
@@ -156,8 +157,8 @@ namespace MilPattern
                 {
                     MIL_ID preProcImage = MIL.M_NULL;
                     // The preprocessed image is freed in finally on every path. An exception is
-                    // only logged, which leaves the result as the empty PatternResult created
-                    // above.
+                    // logged as an error, and the result is the pattern's NotFound result with the
+                    // fixture region set.
                     try
                     {
                         preProcImage = ImgPreProcessor.GetPreProcessedImage(roiImage, patternInfo.PreProcParam);
@@ -169,7 +170,9 @@ namespace MilPattern
                     }
                     catch (Exception ex)
                     {
-                        _logger.I(ex.Message ?? "", nameof(FindPattern));
+                        _logger.E(ex.Message ?? "", nameof(FindPattern));
+                        patternResult = pattern.GetNotFoundPatternResult();
+                        patternResult.FindRoi = findRoi.Clone() as ROI;
                     }
                     finally
                     {

@@ -91,6 +91,9 @@ namespace MilPattern.Tests
 
                 Assert.Equal(new[] { 200.0, 100 }, run.Avg);
                 Assert.Equal(Pixels(60, 40, (x, y) => x >= 30).Select(v => (byte)(v & 200)), run.Shown);
+
+                // A mask whose file is missing makes the preprocessed find NotFound.
+                Assert.Contains("NotFound Brightness", FindBoth(image, preProc.Replace("half", "missing"), "{'CenterX':30,'CenterY':20,'Width':40,'Height':20}").Lines[2]);
             }
         }
 

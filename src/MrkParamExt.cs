@@ -66,7 +66,7 @@ namespace MilPattern
 			get { return _Min; }
 			set
 			{
-				if (value <= this.Max)
+				if (value <= this.High)
 					SetProperty(ref _Min, value);
 				// Raising Min pulls Low up with it so Low never falls below Min.
 				if (this.Low < this.Min)
@@ -80,7 +80,7 @@ namespace MilPattern
 			get { return _Max; }
 			set
 			{
-				if (this.Min <= value)
+				if (this.Low <= value)
 					SetProperty(ref _Max, value);
 				// Lowering Max pulls High down with it so High never exceeds Max.
 				if (this.High > this.Max)

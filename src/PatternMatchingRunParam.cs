@@ -24,9 +24,8 @@ namespace MilPattern
 
         public bool IsValidFindRoi(ImageSize imageSize)
         {
-            // The bounds are strict, so an ROI as wide or tall as the image fails. For example,
-            // width 640 in a 640-wide image is rejected. Only size is checked, not position.
-            return 0 < PmParamExt.FindROI.Width && PmParamExt.FindROI.Width < imageSize.Width && 0 < PmParamExt.FindROI.Height && PmParamExt.FindROI.Height < imageSize.Height;
+            // A non-empty ROI that lies within the image, up to the whole image.
+            return !ROI.IsNullOrEmpty(PmParamExt.FindROI) && !ROI.IsOutsideImage(PmParamExt.FindROI, imageSize);
         }
 
         public ROI GetFindRoi()

@@ -190,7 +190,7 @@ namespace MilPattern
 				// The bar is drawn unrotated and the whole buffer is then rotated by the ROI
 				// angle, in place, around the image centre.
 				MIL.MgraRectAngle(MIL.M_DEFAULT, imageBufferId, imageCenter.X, imageCenter.Y, 1, size.Height * 1.2, 0, 130);
-				MIL.MimRotate(imageBufferId, imageBufferId, findRoi.Angle.Degree, MIL.M_DEFAULT, MIL.M_DEFAULT, MIL.M_DEFAULT, MIL.M_DEFAULT, 64);
+				MIL.MimRotate(imageBufferId, imageBufferId, findRoi.Angle.Degree, MIL.M_DEFAULT, MIL.M_DEFAULT, MIL.M_DEFAULT, MIL.M_DEFAULT, MIL.M_NEAREST_NEIGHBOR);
 
 				return MilEnvironment.ConvertToBitmap(imageBufferId);
 			}

@@ -22,11 +22,11 @@ namespace MilPattern
         /// The value the global threshold returns when it is in automatic mode; it is compared
         /// against the inquired threshold.
         /// </summary>
-        private const double AUTO_THRESHOLD_VALUE = 134217729;
+        private const double AUTO_THRESHOLD_VALUE = MIL.M_USE + MIL.M_DEFAULT;
         /// <summary>
-        /// Raw inquire type that reads a display's owner system.
+        /// Inquire type that reads a display's owner system.
         /// </summary>
-        private const long DISPLAY_OWNER_SYSTEM = 10562;
+        private const long DISPLAY_OWNER_SYSTEM = MIL.M_OWNER_SYSTEM;
 
         private static Logger _logger = new Logger(typeof(MilCode).Name);
 

@@ -176,8 +176,8 @@ namespace MilPattern
         /// </summary>
         public static void Draw(PatternResult patternResult, IMilCameraDisplay milCameraDisplay)
         {
-            MIL_ID milDisplayId = 0;
-            MIL.MdispInquire(milCameraDisplay.GetMilDisplayId(), 10562, ref milDisplayId);
+            MIL_ID milSystemId = 0;
+            MIL.MdispInquire(milCameraDisplay.GetMilDisplayId(), MIL.M_OWNER_SYSTEM, ref milSystemId);
             if (patternResult.Status == eFoundStatus.OK)
             {
                 // Expects a List of EdgeFinderResult, as built by ExtractResults and

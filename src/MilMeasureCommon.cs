@@ -124,7 +124,7 @@ namespace MilPattern
 		{
 			// Resets the application timer so the time read after the find covers only conversion
 			// and search.
-			MIL.MappTimer(MIL.M_DEFAULT, 131073, (IntPtr)MIL.M_NULL);
+			MIL.MappTimer(MIL.M_DEFAULT, MIL.M_TIMER_RESET, (IntPtr)MIL.M_NULL);
 			if (MilCommon.MilEnvironment.IsColorImage(image))
 			{
 				// The marker search runs on a gray copy of a color image. The copy is freed right
@@ -146,7 +146,7 @@ namespace MilPattern
 
 			// Inquire the find time.
 			double processingTime = 0.0;
-			MIL.MappTimer(MIL.M_DEFAULT, 196609, ref processingTime);
+			MIL.MappTimer(MIL.M_DEFAULT, MIL.M_TIMER_READ, ref processingTime);
 			// The extractor receives the context and the elapsed time from the timer.
 			return funcExtractResults(contextId, processingTime);
 		}
@@ -206,7 +206,7 @@ namespace MilPattern
 				List<Cross> searchCrosses = new List<Cross>();
 
 
-				MIL.MmeasGetResultSingle(contextId, 1026, ref posX, ref posY, (MIL_INT)0);
+				MIL.MmeasGetResultSingle(contextId, MIL.M_POSITION, ref posX, ref posY, (MIL_INT)0);
 				MIL_INT markColor = GraphicColors.PatternFoundOK;
 				int drawSize = 5;
 

@@ -20,13 +20,13 @@ namespace MilPattern
         private const long ModelOriginalX = 6;
         private const long ModelOriginalY = 7;
         /// <summary>
-        /// Raw numeric MIL inquire/control/draw codes used in place of named constants; values must
-        /// match what the MIL release in use expects.
+        /// MIL inquire/control/draw codes; those given as raw numbers have no named constant, and
+        /// their values must match what the MIL release in use expects.
         /// </summary>
         private const long RegularModelType = 2209;
-        private const long ModelImageAttribute = 60;
-        private const long DrawDontCare = 8;
-        private const long RectCenterAndDimension = 2;
+        private const long ModelImageAttribute = M_IMAGE + M_PROC;
+        private const long DrawDontCare = M_DRAW_DONT_CARE;
+        private const long RectCenterAndDimension = M_CENTER_AND_DIMENSION;
         private const long RegionFromGraphicList = 525703;
         private const long MaskColor = 1082130560;
 

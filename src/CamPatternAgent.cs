@@ -265,7 +265,7 @@ namespace MilPattern
                 }
                 else
                 {
-                    findResult = pattern.Find(findImage, (ROI)findRoi);
+                    findResult = pattern.Find(findImage, findRoi);
                 }
 
                 // When no ROI was passed in, the pattern's own search ROI is reported so the
@@ -320,7 +320,7 @@ namespace MilPattern
                     }
                     else
                     {
-                        result = subPattern.Find(findImage, (ROI)findRoi);
+                        result = subPattern.Find(findImage, findRoi);
                     }
 
                     result.FindRoi = findRoi ?? GetFindROI(subPatternInfo);

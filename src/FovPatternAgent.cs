@@ -188,9 +188,9 @@ namespace MilPattern
 
             if (patternResult.Status == eFoundStatus.Found)
             {
-                foreach (BaseResult brr in patternResult.Results)
+                foreach (BaseResult result in patternResult.Results)
                 {
-                    _logger.I($"{patternInfo} : {patternResult.Status} : {brr}", nameof(FindPattern));
+                    _logger.I($"{patternInfo} : {patternResult.Status} : {result}", nameof(FindPattern));
                 }
             }
             else
@@ -344,22 +344,22 @@ namespace MilPattern
 
         private void DrawPatternBlockResult(IPatternFinder pattern, PatternResult patternResult, IMilCameraDisplay milCameraDisplay, bool isFixturePattern)
         {
-            foreach (BaseResult baseResults in patternResult.Results)
+            foreach (BaseResult baseResult in patternResult.Results)
             {
                 PatternResult subPattern1 = null;
                 PatternResult subPattern2 = null;
 
                 // Only line-intersection and caliper results have sub-results. For other result
                 // types both stay null and draw no region.
-                if (baseResults.GetType() == typeof(LineIntersectionResult))
+                if (baseResult.GetType() == typeof(LineIntersectionResult))
                 {
-                    LineIntersectionResult lineIntersect = baseResults as LineIntersectionResult;
+                    LineIntersectionResult lineIntersect = baseResult as LineIntersectionResult;
                     subPattern1 = lineIntersect.Line1PatternResult;
                     subPattern2 = lineIntersect.Line2PatternResult;
                 }
-                else if (baseResults.GetType() == typeof(CaliperResult))
+                else if (baseResult.GetType() == typeof(CaliperResult))
                 {
-                    CaliperResult caliper = baseResults as CaliperResult;
+                    CaliperResult caliper = baseResult as CaliperResult;
                     subPattern1 = caliper.PatternResultFirst;
                     subPattern2 = caliper.PatternResultSecond;
                 }
@@ -513,7 +513,7 @@ namespace MilPattern
         
         private FovPatternInfo LoadPatternInfoFromFile(string filePath)
         {
-            return JsonConvert.DeserializeObject(File.ReadAllText(filePath), (typeof(FovPatternInfo))) as FovPatternInfo;
+            return JsonConvert.DeserializeObject(File.ReadAllText(filePath), typeof(FovPatternInfo)) as FovPatternInfo;
         }
 
         public static int GetMilSystemId(eCamId camId)

@@ -171,7 +171,7 @@ namespace MilPattern
             // A null or empty ROI is rejected with -1000000 and the stored ROI stays unchanged.
             if (ROI.IsNullOrEmpty(findRoi)) return -1000000;
 
-            _paramExt.FindROI = findRoi.Clone() as VisionCommon.ROI;
+            _paramExt.FindROI = findRoi.Clone() as ROI;
             return 0;
         }
 
@@ -212,15 +212,12 @@ namespace MilPattern
             {
                 Cross fixtureOrigin = MmfImage.GetFixtureOrigin(_contextId);
 
-                FixtureResult moreInfo;
-                FixtureResult moreInfo2 = new FixtureResult
+                result.MoreInfo = new FixtureResult
                 {
-                    Origin = (modelFinderResults[0].ImagePosition).Clone() as ImagePoint,
-                    Offset = (modelFinderResults[0].ImagePosition - (DoublePoint)fixtureOrigin.Origin) as ImagePoint,
+                    Origin = modelFinderResults[0].ImagePosition.Clone() as ImagePoint,
+                    Offset = (modelFinderResults[0].ImagePosition - fixtureOrigin.Origin) as ImagePoint,
                     Rotation = modelFinderResults[0].Angle.Clone() as Angle
                 };
-                moreInfo = moreInfo2;
-                result.MoreInfo = moreInfo;
             }
             return result;
         }
@@ -256,9 +253,9 @@ namespace MilPattern
                     // Shifts the train ROI by the distance between the match position and the
                     // train origin, then rotates it about the match position by the negated match
                     // angle. This places the trained region on each found instance.
-                    DoublePoint diff = (mfResult.ImagePosition - (DoublePoint)imageModelFinderTrainParam.TrainOrigin.Origin);
+                    DoublePoint diff = mfResult.ImagePosition - imageModelFinderTrainParam.TrainOrigin.Origin;
                     var trainRoiCenter = (imageModelFinderTrainParam.TrainRoi.Center + diff) as ImagePoint;
-                    var trainRoiCenterAtMatch = MathUtil.Rotate(trainRoiCenter, -mfResult.Angle, (DoublePoint)mfResult.ImagePosition) as ImagePoint;
+                    var trainRoiCenterAtMatch = MathUtil.Rotate(trainRoiCenter, -mfResult.Angle, mfResult.ImagePosition) as ImagePoint;
                     ROI drawRoi = new ROI(trainRoiCenterAtMatch, imageModelFinderTrainParam.TrainRoi.Width, imageModelFinderTrainParam.TrainRoi.Height, mfResult.Angle);
                     MIL_INT color = GraphicColors.GetTrainRoiColor(patternResult.Status, isFixturePattern);
 

@@ -209,10 +209,10 @@ namespace MilPattern
 			{
 				foreach (var lineResult in linePatternResult.Results)
 				{
-					var ptr = lineResult as LineFinderResult;
-					if (ptr != null)
+					var lineFinderResult = lineResult as LineFinderResult;
+					if (lineFinderResult != null)
 					{
-						MilMeasureLine.Draw((MIL_ID)ptr.ContextId, linePatternResult, milCameraDisplay);
+						MilMeasureLine.Draw((MIL_ID)lineFinderResult.ContextId, linePatternResult, milCameraDisplay);
 					}
 				}
 			}

@@ -145,9 +145,9 @@ namespace MilPattern
             {
                 // The ROI actually cropped is returned, because positions found in the crop must
                 // be shifted by that ROI and not by the requested one; null when the search failed.
-                ROI crpdFindRoi = FindWithCropImage(contextId, resultContextId, image, findRoi);
+                ROI croppedFindRoi = FindWithCropImage(contextId, resultContextId, image, findRoi);
                 ImagePoint imageCenter = MilEnvironment.GetImageCenter(image);
-                patternResult = crpdFindRoi == null ? GetNotFoundPatternResult() : ExtractResults(resultContextId, imageCenter, crpdFindRoi, paramExt);
+                patternResult = croppedFindRoi == null ? GetNotFoundPatternResult() : ExtractResults(resultContextId, imageCenter, croppedFindRoi, paramExt);
             }
 
             // MappTimer reports seconds; the value is stored in milliseconds, for example 0.0125 s
@@ -167,16 +167,16 @@ namespace MilPattern
         private static ROI FindWithCropImage(MIL_ID contextId, MIL_ID resultContextId, MIL_ID image, ROI findRoi)
         {
             MIL_ID cropImage = MIL.M_NULL;
-            ROI cropedROI = findRoi.Clone() as ROI;
+            ROI croppedRoi = findRoi.Clone() as ROI;
             try
             {
                 ImageSize imageSize = MilEnvironment.GetImageSize(image);
                 if (ROI.IsOutsideImage(findRoi, imageSize))
                 {
-                    cropedROI = ROI.FitRoiToImage(findRoi, imageSize);
+                    croppedRoi = ROI.FitRoiToImage(findRoi, imageSize);
                 }
 
-                cropImage = MilEnvironment.CropImage(image, cropedROI);
+                cropImage = MilEnvironment.CropImage(image, croppedRoi);
                 MIL.MblobCalculate(contextId, cropImage, MIL.M_NULL, resultContextId);
             }
             catch (Exception ex)
@@ -191,7 +191,7 @@ namespace MilPattern
                 MilEnvironment.FreeImage(cropImage);
             }
 
-            return cropedROI;
+            return croppedRoi;
         }
 
         private static PatternResult ExtractResults(MIL_ID contextResult, ImagePoint imageCenter, ROI findRoi, BlobParamExt paramExt)

@@ -50,8 +50,8 @@ namespace MilPattern
             {
                 // With no ROI, brightness is taken around the image center point instead of over a
                 // cropped region.
-                ImagePoint Pt = MilEnvironment.GetImageCenter(image);
-                bResult = MilEnvironment.GetBrightness(image, Pt);
+                ImagePoint imageCenter = MilEnvironment.GetImageCenter(image);
+                bResult = MilEnvironment.GetBrightness(image, imageCenter);
                 patternResult = ExtractResults(bResult, paramExt);
             }
             else
@@ -99,7 +99,7 @@ namespace MilPattern
         /// </summary>
         public static void Draw(PatternResult patternResult, IMilCameraDisplay milCameraDisplay)
         {
-            MIL_INT color = (MIL_INT)MIL.M_NULL;
+            MIL_INT color = MIL.M_NULL;
             if (patternResult.Status != eFoundStatus.Found)
             {
                 color = ColorConverter.ConvertColor(eColor.Red);  //Fail

@@ -51,7 +51,7 @@ namespace MilPattern
             }
             return false;
         }
-        public void LoadMaskingImage(string filePath, MIL_ID maskImage)
+        public void LoadMaskingImage(string filePath, MIL_ID milSystem)
         {
             // Non-image extensions are ignored, leaving whichever mask was cached before in
             // effect.
@@ -62,7 +62,7 @@ namespace MilPattern
             if (_activatedMilId == MIL.M_NULL || _activatedFilePath != filePath)
             {
                 if (_activatedMilId != MIL.M_NULL) MIL.MbufFree(_activatedMilId);
-                _activatedMilId = MilCommon.MilEnvironment.LoadImage(filePath, maskImage);
+                _activatedMilId = MilCommon.MilEnvironment.LoadImage(filePath, milSystem);
                 _activatedFilePath = filePath;
             }
         }

@@ -33,7 +33,7 @@ namespace MilPattern
 		{
 			MIL_ID ret = MIL.M_NULL;
 			MIL.MmeasRestoreMarker(filePath, milSystem, MIL.M_DEFAULT, ref ret);
-			return ret; ;
+			return ret;
 		}
 
 		public static int SaveContext(MIL_ID contextId, string filePath)
@@ -91,7 +91,7 @@ namespace MilPattern
 			MIL.MmeasSetMarker(contextId, 46080, findRoi.CenterX, findRoi.CenterY);
 			MIL.MmeasSetMarker(contextId, 41984, findRoi.Width, findRoi.Height);
 			MIL.MmeasSetMarker(contextId, 62464, findRoi.Angle.Degree, 0.0);
-			return (int)0;
+			return 0;
 		}
 
 		/// <summary>
@@ -213,9 +213,9 @@ namespace MilPattern
 				Cross searchPos = new Cross(new ImagePoint(posX, posY), drawSize);
 				searchCrosses.Add(searchPos);
 
-				((ICameraDisplay)milCameraDisplay).SetPatternTracking(searchPos);
+				milCameraDisplay.SetPatternTracking(searchPos);
 				milCameraDisplay.AddCross(searchPos, markColor);
-				((ICameraDisplay)milCameraDisplay).DrawPatternTrackings(searchCrosses);
+				milCameraDisplay.DrawPatternTrackings(searchCrosses);
 			}
 		}
 

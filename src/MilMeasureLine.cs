@@ -29,14 +29,11 @@ namespace MilPattern
         /// </summary>
         public static IRunParam GetRunParam(MIL_ID contextId)
         {
-            LineFinderRunParam runParam = new LineFinderRunParam();
-
             double angle = 0.0;
             MIL.MmeasInquire(contextId, MIL.M_TOLERANCE_ANGLE, ref angle);
 
-            // This object replaces the one built above; contrast and strength score settings are
-            // not read back from the context.
-            runParam = new LineFinderRunParam()
+            // Contrast and strength score settings are not read back from the context.
+            LineFinderRunParam runParam = new LineFinderRunParam()
             {
                 SubRegionNumber = (int)MIL.MmeasInquire(contextId, MIL.M_SUB_REGIONS_NB, MIL.M_NULL, MIL.M_NULL),
                 Polarity = (ePolarity)MIL.MmeasInquire(contextId, MIL.M_POLARITY, MIL.M_NULL, MIL.M_NULL),
@@ -61,7 +58,7 @@ namespace MilPattern
                 // caller's object is changed too, so a later read shows 0.1 rather than 0.
                 if (lineFinderRunParam.AngleTolerance.Degree == 0.0)
                 {
-                    lineFinderRunParam.AngleTolerance = Angle.CreateWithDegree(0.100000000000000000);
+                    lineFinderRunParam.AngleTolerance = Angle.CreateWithDegree(0.1);
                 }
 
                 MIL.MmeasSetMarker(contextId, MIL.M_POLARITY, (int)lineFinderRunParam.Polarity, MIL.M_NULL);
@@ -230,7 +227,7 @@ namespace MilPattern
         {
             double a = 0.0;
             double b = 0.0;
-            double c = 0.0; ;
+            double c = 0.0;
             MIL.MmeasGetResult(contextId, MIL.M_LINE_A + MIL.M_TYPE_DOUBLE, ref a);
             MIL.MmeasGetResult(contextId, MIL.M_LINE_B + MIL.M_TYPE_DOUBLE, ref b);
             MIL.MmeasGetResult(contextId, MIL.M_LINE_C + MIL.M_TYPE_DOUBLE, ref c);

@@ -57,11 +57,11 @@ namespace MilPattern
         {
             CaliperRunParam runParam = new CaliperRunParam();
             int polarityFirst = 0;
-            int polaritySerond = 0;
-            MIL.MmeasInquire(contextId, MIL.M_POLARITY, ref polarityFirst, ref polaritySerond);
+            int polaritySecond = 0;
+            MIL.MmeasInquire(contextId, MIL.M_POLARITY, ref polarityFirst, ref polaritySecond);
 
             runParam.PolarityFirst = (ePolarity)polarityFirst;
-            runParam.PolaritySecond = (ePolarity)polaritySerond;
+            runParam.PolaritySecond = (ePolarity)polaritySecond;
             // An Opposite second polarity is reported as Any, so a get-then-set round trip does
             // not write back the Opposite value that was read.
             runParam.PolaritySecond = runParam.PolaritySecond == ePolarity.Opposite ? ePolarity.Any : runParam.PolaritySecond;
@@ -132,7 +132,7 @@ namespace MilPattern
             MIL_INT nbResults = 0;
             MIL.MmeasGetResult(contextId, MIL.M_RESULT_VALID + MIL.M_TYPE_MIL_INT, ref nbResults);
             // Only the first valid result is kept, so at most one CaliperResult is produced.
-            if ((MIL_INT)0 < nbResults)
+            if (0 < nbResults)
             {
                 double xFirst = 0.0;
                 double yFirst = 0.0;
@@ -167,7 +167,7 @@ namespace MilPattern
         {
             double a = 0.0;
             double b = 0.0;
-            double c = 0.0; ;
+            double c = 0.0;
             MIL.MmeasGetResult(contextId, MIL.M_LINE_A + MIL.M_TYPE_DOUBLE + lineIndex, ref a);
             MIL.MmeasGetResult(contextId, MIL.M_LINE_B + MIL.M_TYPE_DOUBLE + lineIndex, ref b);
             MIL.MmeasGetResult(contextId, MIL.M_LINE_C + MIL.M_TYPE_DOUBLE + lineIndex, ref c);

@@ -17,8 +17,8 @@ namespace MilPattern
         private const long ModelOffsetY = 16;
         private const long ModelSizeX = 2;
         private const long ModelSizeY = 3;
-        private const long ModelOriginalX = 6;
-        private const long ModelOriginalY = 7;
+        private const long ModelOriginX = 6;
+        private const long ModelOriginY = 7;
         /// <summary>
         /// MIL inquire/control/draw codes; those given as raw numbers have no named constant, and
         /// their values must match what the MIL release in use expects.
@@ -88,7 +88,7 @@ namespace MilPattern
             {
                 return false;
             }
-            return (((MIL_INT)1) == MIL.MpatInquire(contextId, MIL.M_CONTEXT, MIL.M_PREPROCESSED, MIL.M_NULL));
+            return 1 == MIL.MpatInquire(contextId, MIL.M_CONTEXT, MIL.M_PREPROCESSED, MIL.M_NULL);
         }
 
         public static void DeleteAllModels(MIL_ID contextId)
@@ -208,26 +208,26 @@ namespace MilPattern
         {
             if (runParam is PatternMatchingRunParam)
             {
-                PatternMatchingRunParam PatRunParam = runParam as PatternMatchingRunParam;
+                PatternMatchingRunParam patRunParam = runParam as PatternMatchingRunParam;
                 if (HasModel(contextId))
                 {
                     // Every setting needs a model in the context. With no model nothing is
                     // applied, but 0 is still returned.
-                    MIL.MpatControl(contextId, M_ALL, M_ACCURACY, (double)PatRunParam.Accuracy);
-                    MIL.MpatControl(contextId, M_ALL, M_SPEED, (double)PatRunParam.Speed);
-                    MIL.MpatControl(contextId, M_ALL, M_NUMBER, PatRunParam.FindNumber);
-                    MIL.MpatControl(contextId, M_ALL, M_ACCEPTANCE, PatRunParam.Acceptance);
-                    MIL.MpatControl(contextId, M_ALL, M_CERTAINTY, PatRunParam.Certainty);
+                    MIL.MpatControl(contextId, M_ALL, M_ACCURACY, (double)patRunParam.Accuracy);
+                    MIL.MpatControl(contextId, M_ALL, M_SPEED, (double)patRunParam.Speed);
+                    MIL.MpatControl(contextId, M_ALL, M_NUMBER, patRunParam.FindNumber);
+                    MIL.MpatControl(contextId, M_ALL, M_ACCEPTANCE, patRunParam.Acceptance);
+                    MIL.MpatControl(contextId, M_ALL, M_CERTAINTY, patRunParam.Certainty);
                     // A tolerance of zero or less turns angle search off. Otherwise the same
                     // tolerance is applied in both the positive and negative direction, with a
                     // fixed angle accuracy of 0.5 degrees.
-                    if (PatRunParam.AngleTolerance.Degree > 0)
+                    if (patRunParam.AngleTolerance.Degree > 0)
                     {
                         MIL.MpatControl(contextId, M_ALL, M_SEARCH_ANGLE_MODE, M_ENABLE);
-                        MIL.MpatControl(contextId, M_ALL, M_SEARCH_ANGLE_TOLERANCE, PatRunParam.AngleTolerance.Degree);
+                        MIL.MpatControl(contextId, M_ALL, M_SEARCH_ANGLE_TOLERANCE, patRunParam.AngleTolerance.Degree);
                         MIL.MpatControl(contextId, M_ALL, M_SEARCH_ANGLE_ACCURACY, 0.5);
-                        MIL.MpatControl(contextId, M_ALL, M_SEARCH_ANGLE_DELTA_POS, PatRunParam.AngleTolerance.Degree);
-                        MIL.MpatControl(contextId, M_ALL, M_SEARCH_ANGLE_DELTA_NEG, PatRunParam.AngleTolerance.Degree);
+                        MIL.MpatControl(contextId, M_ALL, M_SEARCH_ANGLE_DELTA_POS, patRunParam.AngleTolerance.Degree);
+                        MIL.MpatControl(contextId, M_ALL, M_SEARCH_ANGLE_DELTA_NEG, patRunParam.AngleTolerance.Degree);
                     }
                     else
                     {
@@ -286,8 +286,8 @@ namespace MilPattern
                     // The returned ROI is the one actually cropped, which can be smaller than
                     // findRoi after fitting to the image; results must be offset by it, not by
                     // findRoi. It is null when the search failed.
-                    var cropedRoi = FindWithCropImage(contextId, resultContextId, image, findRoi);
-                    patternResult = cropedRoi == null ? GetNotFoundPatternResult() : ExtractResults(resultContextId, MilEnvironment.GetImageCenter(image), cropedRoi);
+                    var croppedRoi = FindWithCropImage(contextId, resultContextId, image, findRoi);
+                    patternResult = croppedRoi == null ? GetNotFoundPatternResult() : ExtractResults(resultContextId, MilEnvironment.GetImageCenter(image), croppedRoi);
                 }
             }
             else
@@ -337,12 +337,11 @@ namespace MilPattern
 
         public static PatternResult GetNotFoundPatternResult()
         {
-            var result = new PatternResult()
+            return new PatternResult()
             {
                 Status = eFoundStatus.NotFound,
                 Results = new List<PatternMatchingResult>(),
             };
-            return result;
         }
 
         private static PatternResult ExtractResults(MIL_ID contextResult, ImagePoint imageCenter, ROI findRoi)
@@ -371,15 +370,14 @@ namespace MilPattern
 
                 // Offset is image position minus image center, so a hit at (110, 70) in a 640x480
                 // image with center (320, 240) gives (-210, -170).
-                results.Add(new PatternMatchingResult(new ImagePoint(xpos, ypos), ((DoublePoint)new ImagePoint(xpos, ypos) - (DoublePoint)imageCenter) as ImagePoint, Angle.NormalizeAngle(Angle.CreateWithDegree(angle)), score));
+                results.Add(new PatternMatchingResult(new ImagePoint(xpos, ypos), (new ImagePoint(xpos, ypos) - imageCenter) as ImagePoint, Angle.NormalizeAngle(Angle.CreateWithDegree(angle)), score));
             }
 
-            var ret = new PatternResult()
+            return new PatternResult()
             {
                 Status = results.Count > 0 ? eFoundStatus.Found : eFoundStatus.NotFound,
                 Results = results,
             };
-            return ret;
         }
 
         public static void Draw(PatternResult patternResult, IMilCameraDisplay milCameraDisplay, bool isFixturePattern)
@@ -460,10 +458,10 @@ namespace MilPattern
             if (HasModel(contextId))
             {
                 double xPos = 0.0;
-                MIL.MpatInquire(contextId, M_DEFAULT, ModelOriginalX, ref xPos);
+                MIL.MpatInquire(contextId, M_DEFAULT, ModelOriginX, ref xPos);
                 double yPos = 0.0;
-                MIL.MpatInquire(contextId, M_DEFAULT, ModelOriginalY, ref yPos);
-                return new Cross((new ImagePoint(xPos, yPos)));
+                MIL.MpatInquire(contextId, M_DEFAULT, ModelOriginY, ref yPos);
+                return new Cross(new ImagePoint(xPos, yPos));
             }
             return new Cross(new ImagePoint());
         }
@@ -476,7 +474,7 @@ namespace MilPattern
                 MIL.MpatInquire(contextId, M_DEFAULT, M_REFERENCE_X, ref xPos);
                 double yPos = 0.0;
                 MIL.MpatInquire(contextId, M_DEFAULT, M_REFERENCE_Y, ref yPos);
-                return new Cross((new ImagePoint(xPos, yPos)));
+                return new Cross(new ImagePoint(xPos, yPos));
             }
             return new Cross(new ImagePoint());
         }
@@ -675,13 +673,13 @@ namespace MilPattern
             return GetGrayMaskImage(contextId);
         }
 
-        public static void DrawMaskImage(MIL_ID contextId, MIL_ID overalyId)
+        public static void DrawMaskImage(MIL_ID contextId, MIL_ID overlayId)
         {
 
             var grayMaskImage = GetGrayMaskImage(contextId);
             if (grayMaskImage != MIL.M_NULL)
             {
-                MilPatternMatching.ConvertMaskGrayToColorImage(grayMaskImage, overalyId);
+                MilPatternMatching.ConvertMaskGrayToColorImage(grayMaskImage, overlayId);
                 MilEnvironment.FreeImage(grayMaskImage);
             }
         }

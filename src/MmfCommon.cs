@@ -154,15 +154,15 @@ namespace MilPattern
         {
           double resultWidth = 0;
           MIL.MmodInquire(contextId, MIL.M_DEFAULT, SEARCH_REGION_WIDTH, ref resultWidth);
-          double resultWeightRadius = 0;
-          MIL.MmodInquire(contextId, MIL.M_DEFAULT, SEARCH_REGION_WIDTH_RADIUS, ref resultWeightRadius);
+          double resultWidthRadius = 0;
+          MIL.MmodInquire(contextId, MIL.M_DEFAULT, SEARCH_REGION_WIDTH_RADIUS, ref resultWidthRadius);
 
           double resultHeight = 0;
           MIL.MmodInquire(contextId, MIL.M_DEFAULT, SEARCH_REGION_HEIGHT, ref resultHeight);
           double resultHeightRadius = 0;
           MIL.MmodInquire(contextId, MIL.M_DEFAULT, SEARCH_REGION_HEIGHT_RADIUS, ref resultHeightRadius);
 
-          return new ROI(new ImagePoint(resultX, resultY), resultWidth + resultWeightRadius, resultHeight + resultHeightRadius);
+          return new ROI(new ImagePoint(resultX, resultY), resultWidth + resultWidthRadius, resultHeight + resultHeightRadius);
         }
       }
 
@@ -380,9 +380,9 @@ namespace MilPattern
         
         MIL.MmodFind(contextId, searchImageId, resultContextId);
       }
-      catch (Exception r)
+      catch (Exception ex)
       {
-        _Logger.E(r.Message, "FindWithCropImage");
+        _Logger.E(ex.Message, "FindWithCropImage");
         return null;
       }
       finally
@@ -510,7 +510,7 @@ namespace MilPattern
           MIL_INT resultColor = GraphicColors.GetFindResultColor(patternResult.Status, isFixturePattern);
 
           // The angle is negated for the cross.
-          var cross = new Cross((modResult.ImagePosition as DoublePoint).Clone() as ImagePoint, -result.Angle);
+          var cross = new Cross(modResult.ImagePosition.Clone() as ImagePoint, -result.Angle);
           addedCrosses.Add(cross);
 
           milCameraDisplay.SetPatternTracking(cross);
@@ -519,7 +519,7 @@ namespace MilPattern
 
           List<string> textList = new List<string>();
 
-          textList.Add($"I({(result.ImagePosition as DoublePoint).X:0.0}, {(result.ImagePosition as DoublePoint).Y:0.0})");
+          textList.Add($"I({result.ImagePosition.X:0.0}, {result.ImagePosition.Y:0.0})");
           textList.Add(result.ConvertMaterialPosition());
 
           textList.Add($"Angle : {result.Angle.Degree:0.00}");
@@ -553,7 +553,7 @@ namespace MilPattern
           textList.Add($"TactTime : {Math.Round(patternResult.TactTimeInMilliSec)} ms");
           textList.Add($"ID : {patternResult.PatternIndex.PatternId}_{patternResult.PatternIndex.PatternSubId}");
 
-          milCameraDisplay.AddTextList(resultColor, new ImagePoint((modResult.ImagePosition as DoublePoint).X, (modResult.ImagePosition as DoublePoint).Y), textList);
+          milCameraDisplay.AddTextList(resultColor, new ImagePoint(modResult.ImagePosition.X, modResult.ImagePosition.Y), textList);
         }
       }
 

@@ -507,14 +507,14 @@ namespace MilPattern
             MIL_ID system = MmfCommon.GetSystemOfContext(contextId);
 
             // 表示用のバッファを作成
-            MIL_ID clearBuf = MIL.MbufAllocColor(system, channel,
+            MIL_ID modelImage = MIL.MbufAllocColor(system, channel,
                 width, height, MIL.M_UNSIGNED + 8, MIL.M_IMAGE + MIL.M_PROC, MIL.M_NULL);
 
             // 学習領域を描画
-            MIL.MmodDraw(MIL.M_DEFAULT, contextId, clearBuf, MIL.M_DRAW_IMAGE, MIL.M_DEFAULT, MIL.M_DEFAULT);
+            MIL.MmodDraw(MIL.M_DEFAULT, contextId, modelImage, MIL.M_DRAW_IMAGE, MIL.M_DEFAULT, MIL.M_DEFAULT);
 
             // カラーバッファを返す
-            return clearBuf;
+            return modelImage;
         }
 
         /// <summary>
@@ -558,8 +558,8 @@ namespace MilPattern
         /// MIL モードコンテキストに登録されたマスク領域をオーバレイイメージに描画します
         /// </summary>
         /// <param name="contextId">MIL モードコンテキスト識別子</param>
-        /// <param name="overalyId">パターンマッチングのオーバーレイイメージ</param>
-        public static void DrawMaskImage(MIL_ID contextId, MIL_ID overalyId)
+        /// <param name="overlayId">パターンマッチングのオーバーレイイメージ</param>
+        public static void DrawMaskImage(MIL_ID contextId, MIL_ID overlayId)
         {
             // グレーの画像を MIL モードコンテキストから取得
             MIL_ID grayMaskImage = GetGrayMaskImage(contextId);
@@ -569,7 +569,7 @@ namespace MilPattern
             {
                 // Only pixels equal to 255 in the gray mask are painted white on the overlay.
                 // Other overlay pixels are left unchanged.
-                ConvertMaskGrayToColorImage(grayMaskImage, overalyId);
+                ConvertMaskGrayToColorImage(grayMaskImage, overlayId);
                 MilEnvironment.FreeImage(grayMaskImage);
             }
         }

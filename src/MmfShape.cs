@@ -5,10 +5,10 @@ using VisionCommon;
 
 namespace MilPattern
 {
-    #region 形状医梁
+    #region 形状モデル
 
     /// <summary>
-    /// 形状医梁の学習パラメータを格納するためのクラスです。
+    /// 形状モデルの学習パラメータを格納するためのクラスです。
     /// </summary>
     public class ShapeModelFinderTrainParam : ITrainParam, ICloneCopy<ShapeModelFinderTrainParam>, ICloneable
     {
@@ -107,7 +107,7 @@ namespace MilPattern
     }
 
     /// <summary>
-    /// 形状医梁を利用する Matrox Mil のライブラリ関数です。
+    /// 形状モデルを利用する Matrox Mil のライブラリ関数です。
     /// </summary>
     static class MmfShape
     {
@@ -130,16 +130,15 @@ namespace MilPattern
                 param.ForegroundColor = (eMilForegroundColor)(int)MIL.MmodInquire(contextId,
                     MIL.M_DEFAULT, MIL.M_FOREGROUND_COLOR, MIL.M_NULL);
 
-                // Named nan but set to 0, so any inquiry that MIL does not fill leaves the value
-                // at 0.
-                const double nan = 0;
-                double circradius = nan;
-                double circwidth = nan;
-                double circheight = nan;
-                double xthickness = nan;
-                double ythickness = nan;
-                double circinnerr = nan;
-                double circouterr = nan;
+                // Any inquiry that MIL does not fill leaves its value at 0.
+                const double unread = 0;
+                double circradius = unread;
+                double circwidth = unread;
+                double circheight = unread;
+                double xthickness = unread;
+                double ythickness = unread;
+                double circinnerr = unread;
+                double circouterr = unread;
                 switch (param.ModelType)
                 {
                     case eModelType.Circle:

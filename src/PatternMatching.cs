@@ -210,7 +210,7 @@ namespace MilPattern
                 patternResult.MoreInfo = new FixtureResult()
                 {
                     Origin = results[0].ImagePosition.Clone() as ImagePoint,
-                    Offset = ((DoublePoint)results[0].ImagePosition - (DoublePoint)originCross.Origin) as ImagePoint,
+                    Offset = (results[0].ImagePosition - originCross.Origin) as ImagePoint,
                     Rotation = results[0].Angle.Clone() as Angle,
                 };
             }
@@ -247,10 +247,10 @@ namespace MilPattern
                 foreach (BaseResult baseResult in patternResult.Results)
                 {
                     var prResult = baseResult as PatternMatchingResult;
-                    var trainROIOffest = (DoublePoint)prResult.ImagePosition - (DoublePoint)trainParam.TrainOrigin.Origin;
-                    var trainROIImagePos = (DoublePoint)trainParam.TrainRoi.Center + trainROIOffest as ImagePoint;
-                    var trainROIRotatedImagePos = MathUtil.Rotate((DoublePoint)trainROIImagePos, -prResult.Angle,
-                        (DoublePoint)prResult.ImagePosition) as ImagePoint;
+                    var trainROIOffset = prResult.ImagePosition - trainParam.TrainOrigin.Origin;
+                    var trainROIImagePos = trainParam.TrainRoi.Center + trainROIOffset as ImagePoint;
+                    var trainROIRotatedImagePos = MathUtil.Rotate(trainROIImagePos, -prResult.Angle,
+                        prResult.ImagePosition) as ImagePoint;
 
                     var roi = new ROI(trainROIRotatedImagePos, trainParam.TrainRoi.Width, trainParam.TrainRoi.Height,
                         prResult.Angle);

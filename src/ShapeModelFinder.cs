@@ -208,16 +208,16 @@ namespace MilPattern
 
             // The handle is set before the try so the finally block has a value even if the model
             // image cannot be fetched.
-            MIL_ID images = MIL.M_NULL;
+            MIL_ID modelImage = MIL.M_NULL;
             try
             {
-                images = MmfImage.GetGrayModelImage(_contextId);
+                modelImage = MmfImage.GetGrayModelImage(_contextId);
 
                 var preProcParam = this.GetPreProcParamForThumbnail();
                 // Source and destination are the same buffer, so the image is processed in place.
-                ImgPreProcessor.GetMorphedImage(images, images, preProcParam);
+                ImgPreProcessor.GetMorphedImage(modelImage, modelImage, preProcParam);
 
-                return MilEnvironment.ConvertToBitmap(images);
+                return MilEnvironment.ConvertToBitmap(modelImage);
             }
             catch (System.Exception e)
             {
@@ -225,7 +225,7 @@ namespace MilPattern
             }
             finally
             {
-                MilEnvironment.FreeImage(images);
+                MilEnvironment.FreeImage(modelImage);
             }
 
 

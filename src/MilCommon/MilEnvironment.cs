@@ -312,7 +312,7 @@ namespace MilCommon
 
     public enum eMilMeasureType
     {
-        Contrast = (int)MIL.M_CONTRAST,
-        Strength = (int)MIL.M_STRENGTH
+        Contrast = MIL.M_CONTRAST,
+        Strength = MIL.M_STRENGTH
     }
 }

@@ -13,8 +13,6 @@ using static Matrox.MatroxImagingLibrary.MIL;
 namespace MilPattern
 {
     using Matrox.MatroxImagingLibrary;
-    using Newtonsoft.Json;
-    using System.Drawing;
 
     internal static class MilCode
     {

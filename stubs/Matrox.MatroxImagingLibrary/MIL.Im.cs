@@ -10,7 +10,7 @@ namespace Matrox.MatroxImagingLibrary
     // Neighbourhoods are 3 x 3, with the border pixels repeated outside the image.
     public static partial class MIL
     {
-        // The raw codes the first commit passes (MIL.cs, value rules).
+        // The raw codes the library passes (MIL.cs, value rules).
         private const long BinarizeOutRange = 81;   // 255 where the pixel < low or > high, else 0
         private const long BinarizeInRange = 82;    // 255 where low <= pixel <= high, else 0
         private const long ArithAnd = 23;

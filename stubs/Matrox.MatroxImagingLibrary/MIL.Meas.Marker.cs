@@ -11,7 +11,7 @@ namespace Matrox.MatroxImagingLibrary
     // caliper takes the best pair of each slice and fits a line through the first edges and one through the second.
     internal sealed class MilMarker
     {
-        // Raw codes of the first commit (see MIL.cs) and the ePolarity numbers.
+        // Raw codes the library passes (see MIL.cs) and the ePolarity numbers.
         internal const long BoxCenter = 46080, BoxSize = 41984, BoxAngle = 62464, SubPositionCount = 218, SubResults = 220;
         private const long NumberOfPositions = MIL.CountFlag + 1009, PairScore = 0x10800000;
         private const int Positive = 2, Negative = -2, Opposite = 3;

@@ -10,7 +10,7 @@ namespace Matrox.MatroxImagingLibrary
     //   BlobIndexFlag 2^38, CountFlag 2^39 ("number of entries of"), M_SYNCHRONOUS 2^40,
     //   M_PAIR_LEFT_EDGE 2^41; the measurement codes also carry 2^29 (OriginFlag, "origin
     //   positions") and 2^30 ("positions"): 2^29+220, 2^30+220, 2^39+218, 2^39+1009.
-    // - The raw numbers the first commit passes are the values of the named constants: timer
+    // - The raw numbers the library passes are the values of the named constants: timer
     //   reset/read 131073/196609, M_NEAREST_NEIGHBOR 64, M_CENTER_AND_DIMENSION 2 (+0x80 = filled),
     //   M_DRAW_DONT_CARE 8, M_IMAGE + M_PROC 60, M_OWNER_SYSTEM 10562, M_USE + M_DEFAULT 0x8000001,
     //   M_POSITION 1026 (a position's X and Y; M_POSITION_X gives X alone).

@@ -40,7 +40,7 @@ namespace Matrox.MatroxImagingLibrary
     {
         // Raw codes the caller passes: the model type, and the model inquiries (size, original position, offset).
         private const long PatRegularModel = 2209;
-        private const long PatModelSizeX = 2, PatModelSizeY = 3, PatOriginalX = 6, PatOriginalY = 7, PatOffsetX = 15, PatOffsetY = 16;
+        private const long PatModelSizeX = 2, PatModelSizeY = 3, PatOriginX = 6, PatOriginY = 7, PatOffsetX = 15, PatOffsetY = 16;
 
         // The settings a context keeps, with the value each has until it is set (M_DEFAULT sets it back).
         internal static readonly Dictionary<long, double> PatDefaults = new Dictionary<long, double>
@@ -242,9 +242,9 @@ namespace Matrox.MatroxImagingLibrary
                     return PatModel(context).ReferenceX;
                 case M_REFERENCE_Y:
                     return PatModel(context).ReferenceY;
-                case PatOriginalX:
+                case PatOriginX:
                     return PatModel(context).OffsetX + PatModel(context).ReferenceX;
-                case PatOriginalY:
+                case PatOriginY:
                     return PatModel(context).OffsetY + PatModel(context).ReferenceY;
             }
             if (!PatDefaults.ContainsKey(code))
